@@ -18,6 +18,7 @@ public struct DialogueStageState<T> where T : class {
     /// <summary>Looping SE / movie per channel (0 = `SOUND_LOOP`, 1 = `SOUND_LOOP2`).</summary>
     public string Loop0;
     public string Loop1;
+    public string Loop(int channel) => channel == 1 ? Loop1 : Loop0;
 
     /// <summary>
     /// A null source returns this state unchanged, even for clears, filter and loop changes.

@@ -579,7 +579,7 @@ namespace QuareTor.UI
             get => _timeline.Index;
             set => _timeline.Index = value;
         }
-        internal DialogueVisualState VisualState => _timeline.States.At(_lines, _index);
+        internal DialogueStageState<DialogueLine> VisualState => _timeline.States.At(_lines, _index);
         internal string LoopId(int ch) => VisualState.Loop(ch);
 
         DialogueAdvanceClock _advanceClock => _reading.Clock;
@@ -1138,7 +1138,7 @@ namespace QuareTor.UI
         {
             // Narration without voice has no name or voice button, so its body starts 16 px down
             // instead of 50.
-            return BacklogSpeakerGap(i) + (_lines[i].speaker == DialogueSpeaker.Narration && string.IsNullOrEmpty(_lines[i].voiceId) ? 16 : 50);
+            return BacklogSpeakerGap(i) + (_lines[i].speaker == DialogueSpeaker.Narrator && string.IsNullOrEmpty(_lines[i].voiceId) ? 16 : 50);
         }
 
         void RememberBacklogPosition()
@@ -1699,7 +1699,7 @@ namespace QuareTor.UI
             NoteWindowStyle(m);
             Ui.PlaceTopLeft(_windowBody, m.X, m.Y, m.W, m.H);
             _cursorPlaced = false;
-            if (CurrentSpeaker != DialogueSpeaker.Narration) RebuildNameplate();
+            if (CurrentSpeaker != DialogueSpeaker.Narrator) RebuildNameplate();
         }
 
         void RelayoutPortraits()
@@ -1829,7 +1829,7 @@ namespace QuareTor.UI
                 _nameLabel.fontStyle = FontStyles.Bold;
             }
             bool hasText = !string.IsNullOrWhiteSpace(CurrentText);
-            bool showName = CurrentSpeaker != DialogueSpeaker.Narration && hasText;
+            bool showName = CurrentSpeaker != DialogueSpeaker.Narrator && hasText;
             bool fresh = _nameWidthTo <= 0f || !_namePlateRt.gameObject.activeSelf;
             // Fading continues from the current alpha, dividing out UI visibility so a hidden UI
             // does not reset it.
@@ -2995,7 +2995,7 @@ namespace QuareTor.UI
         {
             _reading.EnterLine(index);
             // The read flag is set before effects so the body colour matches.
-            _lineWasRead = IsLineRead?.Invoke(CurrentLine) == true;
+            _reading.LineRead = _lineWasRead = IsLineRead?.Invoke(CurrentLine) == true;
             PlayLineFx(suppressVisualFx, suppressAudio);
             OnLineEntered?.Invoke(_index, CurrentLine);
             ApplyLineStandee();

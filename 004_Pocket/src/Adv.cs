@@ -535,12 +535,12 @@ namespace Pocket
         internal readonly AdvSection Section;
         internal readonly int Index, SectionStart;
         internal readonly DialogueLine ActiveLine;
-        internal readonly DialogueVisualState Visible;
+        internal readonly DialogueStageState<DialogueLine> Visible;
         internal readonly string StandeeId, Bgm;
         internal readonly CgDisplayMode CgMode;
 
         internal AdvAssetContext(AdvScene scene, AdvSection section, int index, int sectionStart,
-            DialogueLine activeLine, DialogueVisualState visible, string standeeId,
+            DialogueLine activeLine, DialogueStageState<DialogueLine> visible, string standeeId,
             string bgm, CgDisplayMode cgMode)
         {
             Scene = scene;

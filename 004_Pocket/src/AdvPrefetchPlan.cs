@@ -102,7 +102,7 @@ namespace Pocket
                     paths.Add("Art/Bg/" + context.Scene.backgroundId);
             }
             Standee(context.StandeeId);
-            DialogueVisualState visible = context.Visible;
+            DialogueStageState<DialogueLine> visible = context.Visible;
             Visible(visible.Standee);
             Visible(visible.Background);
             Visible(visible.Cg);
@@ -120,7 +120,7 @@ namespace Pocket
                     paths.Add(line.backgroundResourcePath);
                 // CG paths are skipped entirely when CG display is omitted, so those images are
                 // never loaded ahead.
-                if (context.CgMode != CgDisplayMode.Omitted &&
+                if (context.CgMode != CgDisplayMode.Off &&
                     !string.IsNullOrEmpty(line.cgResourcePath))
                     paths.Add(line.cgResourcePath);
             }

@@ -725,7 +725,7 @@ namespace Pocket
                 Finish();
                 return;
             }
-            if (request == DialoguePanel.HostAction.Rollback)
+            if (request == DialoguePanel.HostAction.Backlog)
             {
                 RollbackTo(rollbackIndex);
                 return;

@@ -110,7 +110,7 @@ namespace Pocket
                 // warm the CGs that were left out.
                 if (row.Kind == ScenarioAssetKind.Standee) AddStandee(row.Id);
                 else if (row.Kind == ScenarioAssetKind.Bg) Add(row.ResourcePath);
-                else if (row.Kind == ScenarioAssetKind.Cg && QuareTor.UI.GameSettings.CgDisplay != QuareTor.UI.CgDisplayMode.ReplaceWithTitle)
+                else if (row.Kind == ScenarioAssetKind.Cg && QuareTor.UI.GameSettings.CgDisplay != QuareTor.UI.CgDisplayMode.Off)
                     Add(row.ResourcePath);
             }
 

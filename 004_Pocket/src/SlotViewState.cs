@@ -4,11 +4,11 @@ namespace Pocket {
 /// is truly latest (chronology + slot order).</summary>
 internal sealed class SlotViewState {
 	internal readonly struct Entry {
-		internal readonly QuareTor.Data.GameSaveData Data;
+		internal readonly GameSaveData Data;
 		internal readonly bool Exists;
 		internal readonly string Error;
 		internal readonly bool Loading;
-		internal Entry(QuareTor.Data.GameSaveData data, bool exists, string error = null, bool loading = false) {
+		internal Entry(GameSaveData data, bool exists, string error = null, bool loading = false) {
 			Data = data; Exists = exists; Error = error; Loading = loading;
 		}
 		// Saving never targets slot 0; loading needs readable data.
@@ -29,7 +29,7 @@ internal sealed class SlotViewState {
 
 	internal static SlotViewState Read(int justSaved, bool asynchronous = false, int page = 0) {
 		var state = new SlotViewState();
-		QuareTor.Data.GameSaveData newest = null;
+		GameSaveData newest = null;
 		for (var i = 0; i < state.Entries.Length; i++) {
 			// Page rotation over slots 1–15: page 1, i = 1 gives 1 + (5 + 0) % 15 = slot 6.
 			int slot = i == 0 ? 0 : 1 + (page * 5 + i - 1) % (state.Entries.Length - 1);

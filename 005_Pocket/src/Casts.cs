@@ -1,6 +1,4 @@
-using QuareTor.Data.Content;
 using QuareTor.UI;
-using QuareTor.UI.Kit;
 using UnityEngine;
 
 namespace Pocket

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QuareTor.Data.Content;
 using QuareTor.UI;
 using UnityEngine;
 
@@ -32,7 +31,7 @@ namespace Pocket
                     new[] { new GameFlowExit("start", SceneStep(SceneCatalog.IntroId)) }),
                 new GameFlowStep(Map, "hub", "呼び出し先",
                     () => new GameObject("Map").AddComponent<MapScreen>(),
-                    exits.ToArray(), remember: true),
+                    exits.ToArray(), checkpoint: true),
                 GameFlowStep.Dialogue(SceneStep(SceneCatalog.IntroId), SceneCatalog.Intro.label,
                     SceneCatalog.IntroId, SceneCatalog.Intro.make,
                     new[] { new GameFlowExit("done", Map) }),

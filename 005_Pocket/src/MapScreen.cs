@@ -274,7 +274,7 @@ public sealed class MapScreen : PocketScreen {
 			("操作説明", () => CloseMenuThen(() => OpenOverlay(ScreenOverlay.Help))),
 			("タイトルへ戻る", GoTitle),
 			("閉じる", CloseMenu),
-		}, CloseMenu, dismissIndex: -1, numberBaseX: 12f));
+		}, CloseMenu, focus: -1, rightMargin: 12f));
 	}
 
 	// ------------------------------------------------------------------ 遷移

@@ -127,7 +127,7 @@ namespace Pocket
             var modal = ModalFx.Wrap(ModalRoot, "trialImport.manage");
             if (_deleteProduct != null)
             {
-                StyleButton(UiX.Confirm(modal, _font, "製品版の「" + SlotLabel(_deleteProduct.Slot) + "」を削除しますか？", "選んだ製品版セーブと予備データを削除します。\nこの操作は元に戻せません。\n他のセーブ・体験版データ・既読情報・設定は残ります。", "このセーブを削除", DeleteProductSlot, CancelProductDelete, "キャンセル", true, width: 700f, height: 84f), new Color(0.42f, 0.12f, 0.1f));
+                StyleButton(UiX.Confirm(modal, _font, "製品版の「" + SlotLabel(_deleteProduct.Slot) + "」を削除しますか？", "選んだ製品版セーブと予備データを削除します。\nこの操作は元に戻せません。\n他のセーブ・体験版データ・既読情報・設定は残ります。", "このセーブを削除", DeleteProductSlot, CancelProductDelete, "キャンセル", true, width: 700f, noteHeight: 84f), new Color(0.42f, 0.12f, 0.1f));
             }
             else
             {
@@ -346,7 +346,7 @@ namespace Pocket
             var extra = (unresolved > 0 ? "未引き継ぎのセーブ：" + unresolved + "件\n" : "") + (historyMissing > 0 ? "読んだ記録が未保存：" + historyMissing + "件\n" : "");
             // The dialog grows by 28 for each optional warning line, so the extra lines stay
             // inside the box.
-            StyleButton(UiX.Confirm(modal, _font, "体験版のデータをすべて削除しますか？", extra + "体験版のセーブ・既読情報・プレイ時間・設定を削除します。\nこの操作は元に戻せません。\n製品版のデータと、引き継いだセーブは残ります。", ConfirmDeleteLabel, DeleteTrialData, CloseDeleteConfirm, "キャンセル", true, width: 700f, height: 84f + (unresolved > 0 ? 28f : 0f) + (historyMissing > 0 ? 28f : 0f)), new Color(.42f, .22f, .2f));
+            StyleButton(UiX.Confirm(modal, _font, "体験版のデータをすべて削除しますか？", extra + "体験版のセーブ・既読情報・プレイ時間・設定を削除します。\nこの操作は元に戻せません。\n製品版のデータと、引き継いだセーブは残ります。", ConfirmDeleteLabel, DeleteTrialData, CloseDeleteConfirm, "キャンセル", true, width: 700f, noteHeight: 84f + (unresolved > 0 ? 28f : 0f) + (historyMissing > 0 ? 28f : 0f)), new Color(.42f, .22f, .2f));
             _deleteNav.Bind(modal);
             // One step moves the initial focus off the first control; this happens once per
             // opening.
@@ -420,7 +420,7 @@ namespace Pocket
         bool SelectionVisible => _visibleSlots.Skip(_page * PageSize).Take(PageSize).Contains(_selectedSlot);
         bool Full => !_hasSpace && _entries.Any(e => e.State == TrialSaveImport.ImportState.Ready);
         protected override string CanvasName => "TrialImportCanvas";
-        void Start() { RefreshEntries(); BeginScreen("enter.trialImport", entryEnabled: true); }
+        void Start() { RefreshEntries(); BeginScreen("enter.trialImport", nav: true); }
         /// <summary>
         /// The list is re-read when the game regains focus, since the trial edition may have
         /// changed its files in the meantime. This is skipped while leaving or during a file
@@ -487,7 +487,7 @@ namespace Pocket
             }
             finally { _working = false; }
         }
-        void Back() { if (CanAct && Flow.ToTitle(gameObject, skipIntro: true)) _leaving = true; }
+        void Back() { if (CanAct && Flow.ToTitle(gameObject, near: true)) _leaving = true; }
         void PrimaryAction()
         {
             if (!CanAct) return;

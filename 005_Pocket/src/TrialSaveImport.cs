@@ -173,7 +173,7 @@ namespace Pocket
             if (source == null || source.edition != "trial" || source.productId != "pocket")
                 return "この作品の体験版セーブではありません。";
             // The trial-end line is allowed here because the code below moves past it.
-            var error = PocketEdition.ValidateSave(source, allowTrialEnd: true);
+            var error = PocketEdition.ValidateSave(source, trial: true);
             if (error != null) return error;
             // Changes are made on a copy so the caller's source stays unchanged.
             var data = source.Copy();

@@ -1,4 +1,3 @@
-using QuareTor.UI.Kit;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

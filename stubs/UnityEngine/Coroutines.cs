@@ -1,0 +1,92 @@
+// Stand-in for Unity, written from the game's callers: yield instructions and asynchronous operations.
+using System;
+using System.Collections;
+
+namespace UnityEngine
+{
+    public class YieldInstruction { }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        float m_Until = -1f;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (m_Until < 0f) m_Until = Time.realtimeSinceStartup + waitTime;
+                if (Time.realtimeSinceStartup < m_Until) return true;
+                m_Until = -1f;
+                return false;
+            }
+        }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_Predicate;
+        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
+        public override bool keepWaiting => !m_Predicate();
+    }
+
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_Predicate;
+        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
+        public override bool keepWaiting => m_Predicate();
+    }
+
+    // Finishes at the start of the next frame (World.Pending), then raises completed.
+    public partial class AsyncOperation : YieldInstruction
+    {
+        bool m_Done;
+        Action<AsyncOperation> m_Completed;
+
+        internal AsyncOperation(bool pending = true) { if (pending) World.Pending.Add(this); else m_Done = true; }
+
+        public bool isDone => m_Done;
+        public float progress => m_Done ? 1f : 0f;
+        public event Action<AsyncOperation> completed
+        {
+            add { if (m_Done) value(this); else m_Completed += value; }
+            remove { m_Completed -= value; }
+        }
+
+        internal virtual void Finish()
+        {
+            m_Done = true;
+            try { m_Completed?.Invoke(this); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+    }
+
+    public partial class ResourceRequest : AsyncOperation
+    {
+        readonly Func<Object> m_Load;
+        Object m_Asset;
+        internal ResourceRequest(Func<Object> load) { m_Load = load; }
+        public Object asset => isDone ? m_Asset : (m_Asset = m_Load());
+        internal override void Finish()
+        {
+            m_Asset = m_Load();
+            base.Finish();
+        }
+    }
+}

@@ -1,0 +1,28 @@
+// Stand-in for Unity, written from the game's callers: Canvas and CanvasGroup keep their values; ScreenReader reads
+// them to decide what is drawn and what takes the pointer. Nothing is drawn.
+using System;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    [RequireComponent(typeof(RectTransform))]
+    public sealed partial class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+    }
+
+    public sealed partial class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+}

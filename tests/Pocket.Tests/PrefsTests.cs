@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using QuareTor.Rendering;
+using Xunit;
+
+public class PrefsTests
+{
+    static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "pocket-prefs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void SettingsComeBackAfterReload()
+    {
+        var path = Path.Combine(TempDir(), FilePrefs.FileName);
+        try
+        {
+            FilePrefs.PathOverride = path;
+            FilePrefs.SetInt("prefs.test.int", 7);
+            FilePrefs.SetFloat("prefs.test.float", 1.5f);
+            FilePrefs.Save();
+            FilePrefs.PathOverride = path;   // drops the cache, so the values come from the file
+            Assert.Equal(7, FilePrefs.GetInt("prefs.test.int"));
+            Assert.Equal(1.5f, FilePrefs.GetFloat("prefs.test.float"));
+        }
+        finally { FilePrefs.PathOverride = null; }
+    }
+
+    [Fact]
+    public void BrokenSettingsAreSetAsideAndDefaultsUsed()
+    {
+        var path = Path.Combine(TempDir(), FilePrefs.FileName);
+        File.WriteAllText(path, "not json");
+        try
+        {
+            FilePrefs.PathOverride = path;
+            Assert.Equal(3, FilePrefs.GetInt("prefs.test.int", 3));
+            Assert.False(File.Exists(path));
+            Assert.Equal("not json", File.ReadAllText(FilePrefs.QuarantinedPath));
+        }
+        finally { FilePrefs.PathOverride = null; }
+    }
+
+    [Fact]
+    public void AtomicFileReplacesWholeAndKeepsBackup()
+    {
+        var path = Path.Combine(TempDir(), "data.json");
+        AtomicFile.WriteText(path, "the first, longer text");
+        AtomicFile.WriteText(path, "second", path + ".bak");
+        Assert.Equal("second", File.ReadAllText(path));
+        Assert.Equal("the first, longer text", File.ReadAllText(path + ".bak"));
+        Assert.False(File.Exists(path + ".tmp"));
+    }
+}
