@@ -201,14 +201,12 @@ namespace QuareTor.UI
             return best;
         }
 
-        // キャンバスまでの anchoredPosition を足した中心（y は下が正）
+        // 画面上の中心（y は下が正）
         static Vector2 NavPos(Button b)
         {
-            var rt = (RectTransform)b.transform;
-            Vector2 p = rt.anchoredPosition + Vector2.Scale(new Vector2(.5f, .5f) - rt.pivot, rt.sizeDelta);
-            for (var t = rt.parent as RectTransform; t != null && t.GetComponent<Canvas>() == null; t = t.parent as RectTransform)
-                p += t.anchoredPosition;
-            return new Vector2(p.x, -p.y);
+            var c = new Vector3[4];
+            ((RectTransform)b.transform).GetWorldCorners(c);
+            return new Vector2(c[0].x + c[2].x, -(c[0].y + c[2].y)) * .5f;
         }
 
         // === 設定・操作説明の重ね窓 ===

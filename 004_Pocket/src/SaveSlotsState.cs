@@ -127,12 +127,12 @@ namespace Pocket
                 ? Focus
                 : direction > 0
                     ? (Page == 0 ? -1 : Page * PageSize)
-                    : Math.Min((Page + 1) * PageSize, PageSize * PageCount - 1) + 1;
+                    : (Page + 1) * PageSize + 1;
             for (int i = 0; i < PageSize * PageCount + 1; i++)
             {
                 // Walks a ring of 16 slots, 0 to 15. Adding 15 mod 16 steps backward without going
                 // negative. If no slot is available after a full loop, focus stays unchanged.
-                current = (current + (direction > 0 ? 1 : PageSize * PageCount - 1))
+                current = (current + (direction > 0 ? 1 : PageSize * PageCount))
                     % (PageSize * PageCount + 1);
                 if (available(current))
                 {

@@ -77,6 +77,9 @@ public class SaveTests
         Assert.False(result.Succeeded);
         Assert.NotNull(SaveStore.LastError);
         Assert.False(SaveStore.HasPendingWrites);
+        // Writable again, so the next start can flush the record before leaving this folder.
+        Directory.Delete(Path.Combine(dir, "system.json"));
+        SaveStore.FlushSystem(true);
     }
 
     [Fact]
