@@ -1088,7 +1088,7 @@ namespace QuareTor.UI
                 _backlogSelected = -1;
             }
             _backlogOpen = true;
-            _skipMode = false;
+            _skipMode = false; ApplyModePills();
             _backlogNeedsEntrance = true;
             ModalFx.Opened("dlg.backlog");
             SyncBacklog();
@@ -1227,7 +1227,7 @@ namespace QuareTor.UI
         internal void SetReadingUiHidden(bool hidden)
         {
             _uiHidden = hidden;
-            _skipMode = false;
+            _skipMode = false; ApplyModePills();
             _controls.CloseCgMenu();
             _controls.ResetInteraction();
             if (!hidden) _uiAlpha = 1f;

@@ -243,9 +243,10 @@ namespace QuareTor.UI
             _overlayClosing = true;
             ModalFx.Close(ModalRoot, OverlayKey, () =>
             {
+                // 設定のあとは画面ごと描き直す（文字の大きさは組み立てのときに読まれる）
+                if (_overlay == ScreenOverlay.Settings) MarkDirty(); else MarkModalDirty();
                 _overlay = null;
                 _overlayClosing = false;
-                MarkModalDirty();
                 if (then != null) then();
                 else UiReturnCue.Request(_root, OverlayReturnCueId);
             }, then != null);

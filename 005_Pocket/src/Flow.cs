@@ -28,7 +28,7 @@ namespace Pocket
             {
                 new GameFlowStep(Title, "menu", "タイトル",
                     () => new GameObject("Title").AddComponent<TitleScreen>(),
-                    new[] { new GameFlowExit("start", SceneStep(SceneCatalog.IntroId)) }),
+                    new[] { new GameFlowExit("start", SceneStep(SceneCatalog.IntroId)) }, checkpoint: false),
                 new GameFlowStep(Map, "hub", "呼び出し先",
                     () => new GameObject("Map").AddComponent<MapScreen>(),
                     exits.ToArray(), checkpoint: true),

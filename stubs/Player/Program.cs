@@ -30,7 +30,7 @@ static class Program
                     case "hold": PlayerHost.Hold(Key(arg)); PlayerHost.Frame(); break;
                     case "release": PlayerHost.Release(Key(arg)); PlayerHost.Frame(); break;
                     case "wheel": PlayerHost.Wheel(float.Parse(arg, CultureInfo.InvariantCulture)); PlayerHost.Frame(); break;
-                    case "quit": return 0;
+                    case "quit": Application.Quit(); break;
                     default: Console.WriteLine("unknown command: " + cmd); break;
                 }
             }
@@ -39,6 +39,8 @@ static class Program
                 Console.WriteLine("bad argument: " + arg);
             }
         }
+        // Closing the player ends the game as Unity does: OnApplicationQuit reaches every behaviour.
+        Application.Quit();
         return 0;
     }
 

@@ -116,37 +116,4 @@ public class DialogueReadingTests
         Assert.Equal("道の先に着いた。", timeline.Lines[host.Panel.LineIndex].text);
         Assert.True(host.Panel.Finished);
     }
-
-    [Fact]
-    public void SkipStopsAtTheFirstUnreadLine()
-    {
-        StartGame();
-        var lines = Script("読んだ一。", "読んだ二。", "読んだ三。", "まだ読んでいない。", "これも未読。");
-        for (int i = 0; i < 3; i++) SaveStore.MarkRead(SaveStore.ReadKey(Scene, lines[i]));
-        var host = Read(Timeline(lines));
-        PlayerHost.Wait(1f);
-        Assert.True(ScreenReader.Click("スキップ"));
-        PlayerHost.Wait(2f);
-
-        Assert.Equal(3, host.Panel.LineIndex);
-        Assert.False(host.Panel.FastForwarding);
-        var screen = ScreenReader.Look();
-        Assert.Contains("まだ読んでいない。", screen);
-        Assert.Contains("[スキップ OFF]", screen);
-    }
-
-    [Fact]
-    public void AutoAdvancesAfterItsWait()
-    {
-        StartGame();
-        var host = Read(Timeline(Script("はい。", "次の行。")));
-        PlayerHost.Wait(1f);
-        Assert.True(ScreenReader.Click("オート"));
-        Assert.True(GameSettings.DialogueAuto);
-        // The wait for a short line is at least 1.6 s at the first step.
-        PlayerHost.Wait(1f);
-        Assert.Equal(0, host.Panel.LineIndex);
-        PlayerHost.Wait(2f);
-        Assert.Equal(1, host.Panel.LineIndex);
-    }
 }

@@ -21,7 +21,7 @@ namespace UnityEngine.UI
             foreach (var go in order)
             {
                 var b = go.GetComponent<Button>();
-                if (b != null && b.GetComponentInChildren<TMP_Text>() is TMP_Text l) labels[l] = b;
+                if (b != null && LabelOf(b) is TMP_Text l) labels[l] = b;
                 foreach (var t in go.GetComponents<TMP_Text>())
                 {
                     string s = Shown(t);
@@ -43,7 +43,7 @@ namespace UnityEngine.UI
             {
                 var b = go.GetComponent<Button>();
                 if (b == null) continue;
-                var l = b.GetComponentInChildren<TMP_Text>();
+                var l = LabelOf(b);
                 string s = l != null ? Shown(l) : null;
                 if (!go.name.Contains(text, StringComparison.Ordinal) && (s == null || !s.Contains(text, StringComparison.Ordinal))) continue;
                 if (!PointerInput.Clickable(b, targets)) continue;
@@ -57,6 +57,9 @@ namespace UnityEngine.UI
             }
             return false;
         }
+
+        // A button's label: the first text shown on it (a map tile's empty caption gives way to its name plate).
+        static TMP_Text LabelOf(Button b) => b.GetComponentsInChildren<TMP_Text>().FirstOrDefault(t => Shown(t) != null);
 
         // The text as drawn (tags removed, up to maxVisibleCharacters, lines joined by " / "), or null when not visible.
         static string Shown(TMP_Text t)
