@@ -6,6 +6,6 @@ namespace QuareTor.UI
     /// </summary>
     public static class DialogueTuner
     {
-        public static bool Active { get; set; }
+        public static bool Active { get; }
     }
 }

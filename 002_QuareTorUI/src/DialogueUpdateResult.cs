@@ -4,16 +4,11 @@ namespace QuareTor.UI
     public readonly struct DialogueUpdateResult
     {
         public bool RequiresRebuild { get; }
-        public bool LineChanged { get; }
-        public bool ChoiceResolved { get; }
-        public bool FinishQueued { get; }
 
+        // Only the rebuild flag is read, so the other three are not kept.
         public DialogueUpdateResult(bool requiresRebuild, bool lineChanged, bool choiceResolved, bool finishQueued)
         {
             RequiresRebuild = requiresRebuild;
-            LineChanged = lineChanged;
-            ChoiceResolved = choiceResolved;
-            FinishQueued = finishQueued;
         }
     }
 }

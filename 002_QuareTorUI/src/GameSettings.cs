@@ -1,4 +1,3 @@
-using System;
 using QuareTor.Rendering;
 using UnityEngine;
 
@@ -53,7 +52,7 @@ namespace QuareTor.UI
         /// <summary>保存先とキーの接頭辞を決めて読み直す。作品登録のたびに呼ばれる。</summary>
         public static void Configure(GameSettingsProfile profile, string dataDir)
         {
-            _profile = profile ?? throw new ArgumentNullException(nameof(profile));
+            _profile = profile;
             FilePrefs.ConfigureDirectory(dataDir);
             Load();
         }
@@ -92,22 +91,16 @@ namespace QuareTor.UI
 
         static float Volume(string key, float fallback) => Mathf.Clamp01(GetFloat(key, fallback));
 
+        static int GetInt(string key, int fallback) => FilePrefs.GetInt(ReadKey(key), fallback);
+        static float GetFloat(string key, float fallback) => FilePrefs.GetFloat(ReadKey(key), fallback);
+
         // A key missing under the prefix falls back to the legacy prefix; SetX later writes it
         // under the current prefix.
-        static int GetInt(string key, int fallback)
+        static string ReadKey(string key)
         {
             string legacy = _profile.LegacyPrefix + key;
-            if (!FilePrefs.HasKey(_profile.Prefix + key) && _profile.LegacyPrefix != null && FilePrefs.HasKey(legacy))
-                return FilePrefs.GetInt(legacy, fallback);
-            return FilePrefs.GetInt(_profile.Prefix + key, fallback);
-        }
-
-        static float GetFloat(string key, float fallback)
-        {
-            string legacy = _profile.LegacyPrefix + key;
-            if (!FilePrefs.HasKey(_profile.Prefix + key) && _profile.LegacyPrefix != null && FilePrefs.HasKey(legacy))
-                return FilePrefs.GetFloat(legacy, fallback);
-            return FilePrefs.GetFloat(_profile.Prefix + key, fallback);
+            return !FilePrefs.HasKey(_profile.Prefix + key) && _profile.LegacyPrefix != null && FilePrefs.HasKey(legacy)
+                ? legacy : _profile.Prefix + key;
         }
 
         static void SaveInt(string key, int value)

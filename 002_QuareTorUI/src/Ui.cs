@@ -357,7 +357,7 @@ namespace QuareTor.UI
         }
 
         /// <summary>
-        /// root の下のメニュー印を開いた形（×）か三本線へ。instant でも常にその場で切り替える。
+        /// root の下のメニュー印を開いた形（×）か三本線へ。instant に関わらずその場で切り替える。
         /// </summary>
         public static void SetMenuOpen(Transform root, bool open, bool instant = false)
         {
@@ -421,7 +421,6 @@ namespace QuareTor.UI
             Shadow(go.transform, 0f, 0f, w, h, radius, 0.35f, 6f, 3f).name = "Drop";
             Image glow = Round(go.transform, UiTheme.ButtonHoverGlow, 0f, 0f, w, h, radius);
             glow.name = "HoverGlow";
-            SetColorAlpha(glow, 0f);
             Image focus = RoundOutline(go.transform, UiTheme.ButtonFocusRim, -2f, -2f, w + 4f, h + 4f, radius + 2f, 2f);
             focus.name = "Focus";
             focus.enabled = false;

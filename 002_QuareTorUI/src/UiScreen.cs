@@ -86,7 +86,7 @@ namespace QuareTor.UI
 
         protected virtual void OnDestroy()
         {
-            if (_overlay != null) ModalFx.Forget(OverlayKey);
+            ModalFx.Forget(OverlayKey);
         }
 
         // === キー操作のフォーカス ===
@@ -257,7 +257,7 @@ namespace QuareTor.UI
         /// <summary>重ね窓が開いている間の入力。Esc で閉じる。</summary>
         protected void HandleOverlayInput()
         {
-            if (!_overlayClosing && UiInput.Cancel) CloseOverlay();
+            if (UiInput.Cancel) CloseOverlay();
         }
 
         protected void DrawActiveOverlay()

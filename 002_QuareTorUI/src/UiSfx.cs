@@ -26,7 +26,7 @@ namespace QuareTor.UI
 
         public static void Configure(UiAudioProfile profile)
         {
-            Profile = profile ?? new UiAudioProfile();
+            Profile = profile;
             _clips.Clear();
         }
 

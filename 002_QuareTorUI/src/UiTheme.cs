@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace QuareTor.UI
@@ -12,7 +11,7 @@ namespace QuareTor.UI
 
         public static void Configure(UiThemeProfile profile)
         {
-            _profile = profile ?? throw new ArgumentNullException(nameof(profile));
+            _profile = profile;
         }
 
         public static float FontScale => _profile.FontScale;

@@ -12,7 +12,6 @@ namespace QuareTor.UI
         public float FontScale { get; }
         public Color Gold { get; }
         public Color GoldRim { get; }
-        public Color PanelFill { get; }
         public Color TextNormal { get; }
         public Color ButtonBg { get; }
         public Color ButtonFocusRim { get; }
@@ -21,15 +20,11 @@ namespace QuareTor.UI
         public Color NightBottom { get; }
         public Color WindowFill { get; }
         public Color DialogueBody { get; }
-        public Color Accent { get; }
         public Color Good { get; }
         public Color Danger { get; }
         public Color DialogueReadBody { get; }
         public Color DialogueCursor { get; }
         public Color DialogueCgCursor { get; }
-        public Color TextMuted { get; }
-        public Color GlowWarm { get; }
-        public Color Warning { get; }
         public Color NamePlate { get; }
         public Color PillSelected { get; }
         public Color ListenerTint { get; }
@@ -37,7 +32,8 @@ namespace QuareTor.UI
         public Color BacklogEdge { get; }
 
         /// <summary>
-        /// Every argument is optional; an omitted colour takes the default below.
+        /// Every argument is optional; an omitted colour takes the default below. panelFill, accent,
+        /// textMuted, glowWarm and warning complete a product's palette, but nothing reads them.
         /// </summary>
         public UiThemeProfile(float fontScale = 1f,
             Color? gold = null, Color? goldRim = null, Color? panelFill = null, Color? textNormal = null,
@@ -54,7 +50,6 @@ namespace QuareTor.UI
             FontScale = fontScale;
             Gold = gold ?? new Color(0.86f, 0.66f, 0.28f);
             GoldRim = goldRim ?? new Color(0.86f, 0.66f, 0.28f, 0.5f);
-            PanelFill = panelFill ?? new Color(0.04f, 0.04f, 0.05f, 0.85f);
             TextNormal = textNormal ?? new Color(0.95f, 0.95f, 0.95f);
             ButtonBg = buttonBg ?? new Color(0.18f, 0.16f, 0.2f, 0.92f);
             ButtonFocusRim = buttonFocusRim ?? new Color(0.86f, 0.66f, 0.28f, 0.85f);
@@ -63,15 +58,11 @@ namespace QuareTor.UI
             NightBottom = nightBottom ?? new Color(0.12f, 0.11f, 0.14f);
             WindowFill = windowFill ?? new Color(0.102f, 0.102f, 0.102f, 0.85f);
             DialogueBody = dialogueBody ?? Color.white;
-            Accent = accent ?? new Color(0.85f, 0.76f, 0.92f);
             Good = good ?? new Color(0.7f, 0.9f, 0.7f);
             Danger = danger ?? new Color(0.9f, 0.7f, 0.7f);
             DialogueReadBody = dialogueReadBody ?? new Color(0.85f, 0.85f, 0.85f);
             DialogueCursor = dialogueCursor ?? new Color(0.94f, 0.93f, 0.9f);
             DialogueCgCursor = dialogueCgCursor ?? new Color(0.78f, 0.8f, 0.88f);
-            TextMuted = textMuted ?? new Color(0.7f, 0.68f, 0.66f);
-            GlowWarm = glowWarm ?? new Color(1f, 0.9f, 0.6f, 0f);
-            Warning = warning ?? new Color(0.92f, 0.4f, 0.06f);
             NamePlate = namePlate ?? new Color(0.15f, 0.14f, 0.17f);
             PillSelected = pillSelected ?? new Color(0.3f, 0.22f, 0.18f, 0.85f);
             ListenerTint = listenerTint ?? new Color(0.46f, 0.46f, 0.55f);

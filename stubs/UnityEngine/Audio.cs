@@ -1,16 +1,18 @@
 // Stand-in for Unity, written from the game's callers: AudioClip, AudioSource (state only; no sound is made) and AudioListener.
 namespace UnityEngine
 {
-    public sealed partial class AudioClip : Object
+    public sealed class AudioClip : Object
     {
         public float length { get; internal set; }
 
+        // No audio data is held, so there is nothing to load.
+        public bool LoadAudioData() => true;
     }
 
     // Keeps clip, volume, pitch, loop and play state; a clip that does not loop stops when its length has passed.
-    public partial class AudioSource : Behaviour
+    public class AudioSource : Behaviour
     {
-        bool m_Playing, m_Paused;
+        bool m_Playing;
         float m_OneShot;
 
         public AudioClip clip { get; set; }
@@ -19,13 +21,10 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float time { get; set; }
-        public bool isPlaying => (m_Playing && !m_Paused) || m_OneShot > 0f;
+        public bool isPlaying => m_Playing || m_OneShot > 0f;
 
-        public void Play() { m_Playing = clip != null; m_Paused = false; time = 0f; }
-        public void Stop() { m_Playing = false; m_Paused = false; time = 0f; m_OneShot = 0f; }
-        public void Pause() { m_Paused = true; }
-        public void UnPause() { m_Paused = false; }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void Play() { m_Playing = clip != null; time = 0f; }
+        public void Stop() { m_Playing = false; time = 0f; m_OneShot = 0f; }
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
@@ -38,7 +37,7 @@ namespace UnityEngine
         {
             if (AudioListener.pause) return;
             if (m_OneShot > 0f) m_OneShot = System.Math.Max(0f, m_OneShot - dt);
-            if (!m_Playing || m_Paused || clip == null) return;
+            if (!m_Playing || clip == null) return;
             time += dt * pitch;
             if (time < clip.length) return;
             if (loop && clip.length > 0f) time %= clip.length;
@@ -46,9 +45,8 @@ namespace UnityEngine
         }
     }
 
-    public static partial class AudioListener
+    public static class AudioListener
     {
         public static bool pause { get; set; }
-        public static float volume { get; set; } = 1f;
     }
 }

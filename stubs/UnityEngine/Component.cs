@@ -5,17 +5,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Component : Object
+    public class Component : Object
     {
         internal GameObject m_GameObject;
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject.transform;
         public override string name { get => m_GameObject.name; set => m_GameObject.name = value; }
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
@@ -23,7 +21,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         internal virtual void ResetForClone(GameObject go) { m_GameObject = go; }
@@ -36,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Behaviour : Component
+    public class Behaviour : Component
     {
         bool m_Enabled = true;
         internal bool m_Awoken, m_Live, m_Started;
@@ -54,12 +51,10 @@ namespace UnityEngine
             m_Awoken = m_Live = m_Started = false;
         }
 
-        internal virtual void OnLiveChanged() { }
-
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            if (m_Live) { m_Live = false; OnLiveChanged(); World.Send(this, "OnDisable"); }
+            if (m_Live) { m_Live = false; World.Send(this, "OnDisable"); }
             if (m_Awoken) World.Send(this, "OnDestroy");
             base.DestroyNow();
             World.Behaviours.Remove(this);
@@ -77,10 +72,9 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Stack.Push(routine); }
     }
 
-    public partial class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Behaviour
     {
         internal List<Coroutine> m_Routines = new List<Coroutine>();
-
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -97,29 +91,10 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.m_Done = true;
-            m_Routines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in m_Routines.ToArray())
-                if (co.m_Stack.Count > 0 && co.m_Stack.ToArray()[co.m_Stack.Count - 1] == routine) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in m_Routines) co.m_Done = true;
             m_Routines.Clear();
-        }
-
-        internal override void OnLiveChanged()
-        {
-            // As in Unity: disabling the behaviour keeps its coroutines; deactivating the object stops them.
-            if (!gameObject.activeInHierarchy) StopAllCoroutines();
         }
 
         internal override void ResetForClone(GameObject go)
@@ -133,6 +108,5 @@ namespace UnityEngine
             base.DestroyNow();
             StopAllCoroutines();
         }
-
     }
 }

@@ -53,31 +53,19 @@ namespace UnityEngine
         public override bool keepWaiting => m_Predicate();
     }
 
-    // Finishes at the start of the next frame (World.Pending), then raises completed.
-    public partial class AsyncOperation : YieldInstruction
+    // Finishes at the start of the next frame (World.Pending).
+    public class AsyncOperation : YieldInstruction
     {
         bool m_Done;
-        Action<AsyncOperation> m_Completed;
 
-        internal AsyncOperation(bool pending = true) { if (pending) World.Pending.Add(this); else m_Done = true; }
+        internal AsyncOperation() { World.Pending.Add(this); }
 
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : 0f;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_Done) value(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
 
-        internal virtual void Finish()
-        {
-            m_Done = true;
-            try { m_Completed?.Invoke(this); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
+        internal virtual void Finish() { m_Done = true; }
     }
 
-    public partial class ResourceRequest : AsyncOperation
+    public class ResourceRequest : AsyncOperation
     {
         readonly Func<Object> m_Load;
         Object m_Asset;

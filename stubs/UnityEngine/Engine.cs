@@ -6,25 +6,24 @@ using System.IO;
 namespace UnityEngine
 {
     // A fixed step of 1/60 s a frame; nothing sleeps.
-    public static partial class Time
+    public static class Time
     {
         public const float Step = 1f / 60f;
-        static double s_Time, s_Unscaled;
+        static double s_Unscaled;
 
-        public static float timeScale { get; set; } = 1f;
-        public static float deltaTime => Step * timeScale;
+        public static float deltaTime => Step;
         public static float unscaledDeltaTime => Step;
-        public static float time => (float)s_Time;
+        public static float time => (float)s_Unscaled;
         public static float unscaledTime => (float)s_Unscaled;
         public static float realtimeSinceStartup => (float)s_Unscaled;
         public static int frameCount { get; private set; }
 
-        internal static void Reset() { s_Time = s_Unscaled = 0; frameCount = 0; timeScale = 1f; }
-        internal static void Advance() { s_Time += deltaTime; s_Unscaled += Step; frameCount++; }
+        internal static void Reset() { s_Unscaled = 0; frameCount = 0; }
+        internal static void Advance() { s_Unscaled += Step; frameCount++; }
     }
 
     // Legacy input, fed by the host (PlayerHost.Press/Hold/Release/Wheel) and the UI part (SetMousePosition/SetMouseButton).
-    public static partial class Input
+    public static class Input
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Prev = new HashSet<KeyCode>(),
             s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>(), s_ReleaseNext = new HashSet<KeyCode>(), s_Pressed = new HashSet<KeyCode>();
@@ -36,7 +35,6 @@ namespace UnityEngine
         public static bool touchSupported => false;
         public static int touchCount => 0;
         public static Touch GetTouch(int index) => throw new ArgumentException("Index out of bounds.");
-        public static bool anyKey => s_Prev.Count > 0;
         public static bool anyKeyDown => s_Down.Count > 0;
 
         // The state seen by the frame (taken when it began); changes made between frames show in the next one.
@@ -110,7 +108,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
     }
 
-    public static partial class Application
+    public static class Application
     {
         static string s_DataPath;
 
@@ -121,7 +119,8 @@ namespace UnityEngine
             internal set => s_DataPath = value;
         }
         public static bool isPlaying => true;
-        public static bool isFocused { get; internal set; } = true;
+        // The console player's window never loses focus.
+        public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
 
         // Ends the host: OnApplicationQuit goes to every live behaviour and PlayerHost.QuitRequested is set.
@@ -132,39 +131,35 @@ namespace UnityEngine
             World.Broadcast("OnApplicationQuit");
         }
 
-        internal static void Reset() { s_DataPath = null; targetFrameRate = -1; isFocused = true; }
+        internal static void Reset() { s_DataPath = null; targetFrameRate = -1; }
     }
 
-    public static partial class QualitySettings
+    public static class QualitySettings
     {
         public static int maxQueuedFrames { get; set; } = 2;
     }
 
-    public static partial class Screen
+    public static class Screen
     {
         public static int width => 1280;
         public static int height => 720;
     }
 
-    public static partial class SystemInfo
+    public static class SystemInfo
     {
         public static bool supportsAsyncGPUReadback => false;
     }
 
-    // Kept in memory only (the game reads them; tests may set them).
-    public static partial class PlayerPrefs
+    // The game only reads them and nothing here writes them: every key is absent.
+    public static class PlayerPrefs
     {
-        static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
-        public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static int GetInt(string key, int defaultValue = 0) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static void SetInt(string key, int value) => s_Values[key] = value;
-        public static void SetFloat(string key, float value) => s_Values[key] = value;
-        public static void DeleteAll() => s_Values.Clear();
+        public static bool HasKey(string key) => false;
+        public static int GetInt(string key, int defaultValue = 0) => defaultValue;
+        public static float GetFloat(string key, float defaultValue = 0f) => defaultValue;
     }
 
     // Writes to standard error.
-    public static partial class Debug
+    public static class Debug
     {
         static void Write(string kind, object message) => Console.Error.WriteLine(kind + (message ?? "Null"));
         public static void Log(object message) => Write("", message);

@@ -14,7 +14,7 @@ using System.Text.Json;
 #pragma warning disable SYSLIB0050 // the Serializable and NonSerialized flags are what Unity reads
 namespace UnityEngine
 {
-    public static partial class JsonUtility
+    public static class JsonUtility
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 

@@ -1,7 +1,7 @@
 // Stand-in for Unity, written from the game's callers: the player loop (World) and its host API for stubs/Player and tests.
 //
 // PlayerHost (the host contract):
-//   Start(game, persistentDataPath, args)  resets the world (destroys every object; resets time, input, PlayerPrefs),
+//   Start(game, persistentDataPath, args)  resets the world (destroys every object; resets time and input),
 //       sets Application.persistentDataPath when given, calls the game's [RuntimeInitializeOnLoadMethod] statics in
 //       Unity's order (SubsystemRegistration, AfterAssembliesLoaded, BeforeSplashScreen, BeforeSceneLoad,
 //       AfterSceneLoad), then runs one frame. args is accepted for the contract: the game reads its own arguments
@@ -34,7 +34,6 @@ namespace UnityEngine
             QuitRequested = false;
             Time.Reset();
             Input.Reset();
-            PlayerPrefs.DeleteAll();
             Resources.Reset();
             Application.Reset();
             if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;
@@ -69,13 +68,6 @@ namespace UnityEngine
         public static void Hold(KeyCode key) => Input.SetKey(key, true);
         public static void Release(KeyCode key) => Input.SetKey(key, false);
         public static void Wheel(float n) => Input.Wheel(n);
-
-        // Unity sends OnApplicationFocus to every live behaviour when the window gains or loses focus.
-        public static void Focus(bool focused)
-        {
-            Application.isFocused = focused;
-            World.Broadcast("OnApplicationFocus", focused);
-        }
     }
 
     internal static class World
@@ -137,10 +129,11 @@ namespace UnityEngine
                 if (b.m_Destroyed) return;
                 active = b.m_GameObject.activeInHierarchy;
             }
+            // As in Unity: disabling a behaviour keeps its coroutines; deactivating its object stops them.
+            if (!active && b is MonoBehaviour mb) mb.StopAllCoroutines();
             bool want = active && b.enabled;
             if (want == b.m_Live) return;
             b.m_Live = want;
-            b.OnLiveChanged();
             Send(b, want ? "OnEnable" : "OnDisable");
         }
 

@@ -7,18 +7,15 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public partial class TextAsset : Object
+    public class TextAsset : Object
     {
         readonly byte[] m_Bytes;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
         public string text => Encoding.UTF8.GetString(m_Bytes);
-        public byte[] bytes => m_Bytes;
         public override string ToString() => text;
     }
 
-    public static partial class Resources
+    public static class Resources
     {
         static readonly Dictionary<(string, Type), Object> s_Cache = new Dictionary<(string, Type), Object>();
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");

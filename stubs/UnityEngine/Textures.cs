@@ -7,14 +7,14 @@ using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, BGRA32 = 14 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
+    public enum SpriteMeshType { FullRect = 0 }
 
-    public partial class Texture : Object
+    public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -22,7 +22,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
-    public sealed partial class Texture2D : Texture
+    public sealed class Texture2D : Texture
     {
         internal Color32[] m_Pixels;
         public TextureFormat format { get; private set; }
@@ -36,7 +36,6 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color; }
-        public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         internal void Reinitialize(int width, int height)
         {
@@ -44,7 +43,6 @@ namespace UnityEngine
         }
 
         // Reads from the (absent) renderer: the area is left blank (opaque black).
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             for (int y = 0; y < (int)source.height; y++)
@@ -78,7 +76,7 @@ namespace UnityEngine
         }
     }
 
-    public static partial class ImageConversion
+    public static class ImageConversion
     {
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
@@ -115,7 +113,8 @@ namespace UnityEngine
         }
     }
 
-    public sealed partial class Sprite : Object
+    // Slicing borders are taken and dropped: nothing is drawn.
+    public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
@@ -125,17 +124,17 @@ namespace UnityEngine
             => new Sprite { texture = texture, rect = rect };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
             => Create(texture, rect, pivot, pixelsPerUnit);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+            => Create(texture, rect, pivot, pixelsPerUnit);
     }
 
-    public partial class RenderTexture : Texture
+    public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
-            this.width = width; this.height = height; this.format = format;
+            this.width = width; this.height = height;
         }
-        public RenderTextureFormat format { get; set; }
         public bool Create() => true;
         public void Release() { }
 
@@ -148,7 +147,7 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
 
-    public static partial class Graphics
+    public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) { }
     }
@@ -156,7 +155,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8_UNorm = 7, R8G8B8A8_UNorm = 11, R8G8B8A8_SRGB = 12 }
+    public enum GraphicsFormat { None = 0, R8G8B8_UNorm = 7 }
 }
 
 namespace UnityEngine.Rendering
@@ -173,7 +172,7 @@ namespace UnityEngine.Rendering
     }
 
     // Read-backs are not supported (SystemInfo.supportsAsyncGPUReadback is false): a request returns blank RGBA data.
-    public static partial class AsyncGPUReadback
+    public static class AsyncGPUReadback
     {
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, TextureFormat dstFormat = TextureFormat.RGBA32)
             => new AsyncGPUReadbackRequest { m_Data = new byte[src.width * src.height * 4] };

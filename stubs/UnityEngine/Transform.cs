@@ -1,11 +1,12 @@
-// Stand-in for Unity, written from the game's callers: Transform (hierarchy, sibling order) and RectTransform (anchors, rect).
+// Stand-in for Unity, written from the game's callers: Transform (hierarchy, sibling order), RectTransform (anchors, rect)
+// and RectTransformUtility.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Transform : Component, IEnumerable
+    public class Transform : Component, IEnumerable
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -45,7 +46,6 @@ namespace UnityEngine
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         // Find: a direct child by name, or a path "a/b" through children.
         public Transform Find(string n)
@@ -95,7 +95,7 @@ namespace UnityEngine
         internal override void DestroyNow() { }
     }
 
-    public sealed partial class RectTransform : Transform
+    public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
 
@@ -217,6 +217,16 @@ namespace UnityEngine
         {
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        // Screen-space overlay: world space is screen pixels, so the point maps through the inverse transform.
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0f));
+            return true;
         }
     }
 }

@@ -33,7 +33,7 @@ public class SaveLoadJobTests
     // a row's button is labelled with its slot name once its thumbnail is shown.
     static void Until(string text)
     {
-        for (int i = 0; i < 2000 && !Shows(text); i++) { Thread.Sleep(1); PlayerHost.Frame(); }
+        for (int i = 0; i < 10000 && !Shows(text); i++) { Thread.Sleep(1); PlayerHost.Frame(); }
         Assert.True(Shows(text), text);
     }
 

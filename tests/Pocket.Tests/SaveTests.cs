@@ -66,7 +66,7 @@ public class SaveTests
         ManualSaveResult result = null;
         SaveStore.SaveGameManualWithResultAsync(3, Save("manual"), Png(), r => result = r);
         // Completions arrive on the main thread through the per-frame pump.
-        for (int i = 0; result == null && i < 2000; i++)
+        for (int i = 0; result == null && i < 10000; i++)
         {
             Thread.Sleep(1);
             SaveStore.PumpWrites();

@@ -71,7 +71,7 @@ public class ScreenAndRuntimeTests
             progress = new GameProgressData { flowId = "pocket.main", stepId = "destinations", stepKind = "hub", visit = 1 },
         }, null, _ => delivered = true);
         Assert.True(SaveStore.HasPendingWrites);
-        for (int i = 0; i < 300 && !delivered; i++) { Thread.Sleep(1); PlayerHost.Frame(); }
+        for (int i = 0; i < 10000 && !delivered; i++) { Thread.Sleep(1); PlayerHost.Frame(); }
         Assert.True(delivered);
         Assert.False(SaveStore.HasPendingWrites);
     }

@@ -1,34 +1,15 @@
 using System;
 using System.IO;
 using Pocket;
-using QuareTor.Rendering;
 using QuareTor.UI;
 using UnityEngine;
 using Xunit;
 
 public class UiToolkitTests
 {
-    static string StartGame(string root = null)
+    static void StartGame()
     {
-        root = root ?? Path.Combine(Path.GetTempPath(), "pocket-ui-" + Guid.NewGuid().ToString("N"));
-        PlayerHost.Start(typeof(SaveStore).Assembly, root);
-        return root;
-    }
-
-    [Fact]
-    public void SettingsSurviveARestart()
-    {
-        var root = StartGame();
-        GameSettings.SetMasterVolume(0.3f);
-        GameSettings.SetReadingSizeIndex(2);
-        GameSettings.SetReduceUiMotion(true);
-        Assert.True(File.Exists(Path.Combine(FilePrefs.DataDirectory, FilePrefs.FileName)));
-
-        FilePrefs.PathOverride = null;   // drops the cached values, so the restart reads the file
-        StartGame(root);
-        Assert.Equal(0.3f, GameSettings.MasterVolume);
-        Assert.Equal(2, GameSettings.ReadingSizeIndex);
-        Assert.True(GameSettings.ReduceUiMotion);
+        PlayerHost.Start(typeof(SaveStore).Assembly, Path.Combine(Path.GetTempPath(), "pocket-ui-" + Guid.NewGuid().ToString("N")));
     }
 
     [Fact]

@@ -1,16 +1,12 @@
 // Stand-in for Unity, written from the game's callers: Canvas and CanvasGroup keep their values; ScreenReader reads
 // them to decide what is drawn and what takes the pointer. Nothing is drawn.
-using System;
-
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
+    public enum AdditionalCanvasShaderChannels { None = 0 }
 
     [RequireComponent(typeof(RectTransform))]
-    public sealed partial class Canvas : Behaviour
+    public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
@@ -18,7 +14,7 @@ namespace UnityEngine
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
     }
 
-    public sealed partial class CanvasGroup : Behaviour
+    public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;

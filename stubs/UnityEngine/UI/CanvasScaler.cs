@@ -6,20 +6,20 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(Canvas))]
-    public partial class CanvasScaler : UIBehaviour
+    public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
     }
 
     [RequireComponent(typeof(Canvas))]
-    public partial class GraphicRaycaster : UIBehaviour
+    public class GraphicRaycaster : UIBehaviour
     {
         protected override void OnEnable() { base.OnEnable(); PointerInput.Hook(); }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public partial class RectMask2D : UIBehaviour { }
+    public class RectMask2D : UIBehaviour { }
 }

@@ -5,7 +5,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-    public abstract partial class UIBehaviour : MonoBehaviour
+    public abstract class UIBehaviour : MonoBehaviour
     {
         protected virtual void Awake() { }
         protected virtual void OnEnable() { }
@@ -13,14 +13,14 @@ namespace UnityEngine.EventSystems
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
-    public partial class BaseEventData
+    public class BaseEventData
     {
         internal BaseEventData() { }
     }
 
-    public partial class PointerEventData : BaseEventData
+    public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
         internal PointerEventData() { }
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
@@ -40,19 +40,17 @@ namespace UnityEngine.EventSystems
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    // Selection needs an EventSystem, which the game never names: these are declared, never called.
+    // Selection needs an EventSystem, which the game never names: this is declared, never called.
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
     public enum EventTriggerType
     {
-        PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5, Drop = 6, Scroll = 7,
-        UpdateSelected = 8, Select = 9, Deselect = 10, Move = 11, InitializePotentialDrag = 12, BeginDrag = 13, EndDrag = 14,
-        Submit = 15, Cancel = 16
+        PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4, Drag = 5, Scroll = 7,
+        InitializePotentialDrag = 12, BeginDrag = 13, EndDrag = 14
     }
 
     // Like Unity's, it takes every pointer event it lists, so those events stop here instead of reaching its parents.
-    public partial class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler,
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler,
         IPointerUpHandler, IPointerClickHandler, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler,
         IEndDragHandler, IScrollHandler
     {

@@ -1,15 +1,16 @@
 // Stand-in for Unity, written from the game's callers: Graphic, MaskableGraphic, Image and RawImage keep their
-// values (colour, sprite, fill, raycast target); nothing is drawn.
+// values (colour, sprite, fill, raycast target, material); nothing is drawn.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public abstract partial class Graphic : UIBehaviour
+    public abstract class Graphic : UIBehaviour
     {
         Color m_Color = Color.white;
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
 
         // The nearest active and enabled Canvas above, as Unity caches it.
@@ -23,12 +24,12 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract partial class MaskableGraphic : Graphic { }
+    public abstract class MaskableGraphic : Graphic { }
 
-    public partial class Image : MaskableGraphic
+    public class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
+        public enum Type { Simple = 0, Sliced = 1, Filled = 3 }
+        public enum FillMethod { Horizontal = 0, Radial360 = 4 }
 
         float m_FillAmount = 1f;
         public Sprite sprite { get; set; }
@@ -39,7 +40,7 @@ namespace UnityEngine.UI
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
     }
 
-    public partial class RawImage : MaskableGraphic
+    public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
     }

@@ -5,11 +5,11 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler,
+    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler,
         IEndDragHandler, IScrollHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
+        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1 }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         Scrollbar m_VerticalScrollbar;
@@ -297,7 +297,7 @@ namespace UnityEngine.UI
         internal static Vector2 ScreenToLocal(RectTransform rt, Vector2 screen) => rt.InverseTransformPoint(screen);
     }
 
-    public partial class Scrollbar : Selectable
+    public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
         public class ScrollEvent : UnityEvent<float> { }

@@ -6,17 +6,17 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial struct Navigation
+    public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None = 0, Automatic = 3 }
         public Mode mode { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     // Like Unity's, it takes pointer down/up/enter/exit, so those stop at the first Selectable up the hierarchy.
-    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
     {
-        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+        public enum Transition { None = 0, ColorTint = 1 }
 
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -54,7 +54,7 @@ namespace UnityEngine.UI
         public virtual void OnPointerExit(PointerEventData eventData) { }
     }
 
-    public partial class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
 

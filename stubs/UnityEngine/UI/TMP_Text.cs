@@ -10,41 +10,36 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032,
+        TopLeft = 257, Top = 258, TopRight = 260,
+        Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
     }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
     [Flags]
-    public enum FontStyles
+    public enum FontStyles { Normal = 0, Bold = 1 }
+
+    public class TMP_FontAsset : UnityEngine.Object
     {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64,
-        Superscript = 128, Subscript = 256, Highlight = 512
+        public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { name = font != null ? font.name : "" };
+        // A dynamic atlas takes every character.
+        public bool TryAddCharacters(string characters, bool includeFontFeatures = false) => true;
     }
 
-    public partial class TMP_FontAsset : UnityEngine.Object
-    {
-        public Font sourceFontFile { get; private set; }
-        public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { sourceFontFile = font, name = font != null ? font.name : "" };
-    }
-
-    public partial struct TMP_CharacterInfo
+    public struct TMP_CharacterInfo
     {
         public char character;
-        public int index, lineNumber;
-        public bool isVisible;
-        public Vector3 bottomLeft, topRight;
+        public Vector3 topRight;
         public float ascender, descender;
     }
 
-    public partial class TMP_TextInfo
+    public class TMP_TextInfo
     {
-        public int characterCount, lineCount;
+        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
     }
 
-    public abstract partial class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : MaskableGraphic
     {
         static readonly Regex s_Tag = new Regex(@"</?[A-Za-z#][^<>]*>");
         string m_Text = "", m_InfoFor;
@@ -125,7 +120,7 @@ namespace TMPro
             float total = lines.Count * LineHeight + (lines.Count - 1) * LineGap;
             int h = (int)alignment & 0xFF, v = (int)alignment & 0xFF00;
             float y = v == 512 ? (top + bottom + total) * 0.5f : v == 1024 ? bottom + total : top;
-            var info = new TMP_TextInfo { characterCount = s.Length, lineCount = lines.Count, characterInfo = new TMP_CharacterInfo[s.Length] };
+            var info = new TMP_TextInfo { characterCount = s.Length, characterInfo = new TMP_CharacterInfo[s.Length] };
             for (int n = 0; n < lines.Count; n++)
             {
                 var (start, end, width) = lines[n];
@@ -136,9 +131,7 @@ namespace TMPro
                     float cw = s[i] == '\n' ? 0f : TextMetrics.CharWidth(s[i], fontSize);
                     info.characterInfo[i] = new TMP_CharacterInfo
                     {
-                        character = s[i], index = i, lineNumber = n, isVisible = !char.IsWhiteSpace(s[i]),
-                        bottomLeft = new Vector3(x, y - LineHeight), topRight = new Vector3(x + cw, y),
-                        ascender = y, descender = y - LineHeight,
+                        character = s[i], topRight = new Vector3(x + cw, y), ascender = y, descender = y - LineHeight,
                     };
                     x += cw;
                 }
@@ -148,7 +141,7 @@ namespace TMPro
         }
     }
 
-    public partial class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text { }
 }
 
 namespace UnityEngine
