@@ -655,7 +655,7 @@ namespace QuareTor.UI
         }
 
         /// <summary>スキップ中または早送り中</summary>
-        public bool FastForwarding => _skipMode || InputFrame.CtrlHeld || _touchSkipHeld || _ffHeld;
+        public bool FastForwarding => (_skipMode && _reading.LineRead) || InputFrame.CtrlHeld || _touchSkipHeld || _ffHeld;
 
         // ---------- 呼出側からの状態操作 ----------
         public bool TakeFinishQueued() { bool q = _requests.Finish; _requests.Finish = false; return q; }

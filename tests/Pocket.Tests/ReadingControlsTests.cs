@@ -11,6 +11,7 @@ public class ReadingControlsTests
     const string Line0 = "放課後の教室。窓の外から、部活の声が遠く聞こえる。";
     const string Line1 = "やっと来たね。待ちくたびれたよ。";
     const string Line2 = "ごめん、ホームルームが長引いて。";
+    const string Hesitate = "そっか。でも、話だけでも聞いてほしいな。";
 
     static void NewGame()
     {
@@ -63,6 +64,16 @@ public class ReadingControlsTests
         PlayerHost.Wait(2f);
         var screen = ScreenReader.Look();
         Assert.Contains(Line2, screen);
+        Assert.Contains("[スキップ OFF]", screen);
+        // An unread line that ends its section: skip stops on it, and the next section waits.
+        Next();
+        Assert.True(ScreenReader.Click("まだ迷ってる"));
+        Assert.True(GameObject.Find("UiSfx").GetComponent<AudioSource>().isPlaying);
+        PlayerHost.Wait(1.5f);
+        Assert.True(ScreenReader.Click("スキップ"));
+        PlayerHost.Wait(0.5f);
+        screen = ScreenReader.Look();
+        Assert.Contains(Hesitate, screen);
         Assert.Contains("[スキップ OFF]", screen);
     }
 
