@@ -49,8 +49,8 @@ public class SettingsHelpTitleTests
         PlayerHost.Wait(1f);
         Assert.True(ScreenReader.Click("操作説明"));
         PlayerHost.Wait(1f);
-        // The panel covers the backdrop's centre, where a click lands: the backdrop is pressed as a click outside it would.
-        GameObject.Find("OverlayCurtain").GetComponent<Button>().onClick.Invoke();
+        // A click on the backdrop outside the panel closes the help.
+        Assert.True(ScreenReader.Click("OverlayCurtain"));
         PlayerHost.Wait(1f);
         Assert.False(Shows("よみすすめ"));
         Assert.Contains("[履歴]", ScreenReader.Look());

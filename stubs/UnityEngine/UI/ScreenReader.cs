@@ -11,7 +11,8 @@ namespace UnityEngine.UI
 {
     public static class ScreenReader
     {
-        // Every visible text in draw order, one a line; a button's label as [label], or (label) when it cannot be clicked.
+        // Every visible text in draw order, one a line; a button's label as [label], or (label) when it cannot be clicked;
+        // a visible button that shows no label by its object name, the same way.
         public static List<string> Look()
         {
             var lines = new List<string>();
@@ -22,18 +23,20 @@ namespace UnityEngine.UI
             {
                 var b = go.GetComponent<Button>();
                 if (b != null && LabelOf(b) is TMP_Text l) labels[l] = b;
+                else if (b != null && b.targetGraphic != null && Visible(b.targetGraphic, b.targetGraphic.color.a, b.targetGraphic.rectTransform))
+                    lines.Add(PointerInput.Clickable(b, targets, out _) ? "[" + go.name + "]" : "(" + go.name + ")");
                 foreach (var t in go.GetComponents<TMP_Text>())
                 {
                     string s = Shown(t);
                     if (s == null) continue;
-                    lines.Add(!labels.TryGetValue(t, out var owner) ? s : PointerInput.Clickable(owner, targets) ? "[" + s + "]" : "(" + s + ")");
+                    lines.Add(!labels.TryGetValue(t, out var owner) ? s : PointerInput.Clickable(owner, targets, out _) ? "[" + s + "]" : "(" + s + ")");
                 }
             }
             return lines;
         }
 
         // Clicks the first button in draw order whose shown label or name contains text and that can be clicked: the
-        // pointer goes to its centre, button 0 is down for one frame (events delivered before that frame's Updates),
+        // pointer goes to a point of it where it would take the press (its centre first), button 0 is down for one frame (events delivered before that frame's Updates),
         // then released the frame after.
         public static bool Click(string text)
         {
@@ -46,8 +49,8 @@ namespace UnityEngine.UI
                 var l = LabelOf(b);
                 string s = l != null ? Shown(l) : null;
                 if (!go.name.Contains(text, StringComparison.Ordinal) && (s == null || !s.Contains(text, StringComparison.Ordinal))) continue;
-                if (!PointerInput.Clickable(b, targets)) continue;
-                Input.SetMousePosition(PointerInput.ScreenRect((RectTransform)b.transform).center);
+                if (!PointerInput.Clickable(b, targets, out Vector2 point)) continue;
+                Input.SetMousePosition(point);
                 Input.SetMouseButton(0, true);
                 PointerInput.Hook();
                 PointerInput.s_Click = true;
@@ -64,14 +67,20 @@ namespace UnityEngine.UI
         // The text as drawn (tags removed, up to maxVisibleCharacters, lines joined by " / "), or null when not visible.
         static string Shown(TMP_Text t)
         {
-            if (!t.isActiveAndEnabled || PointerInput.Alpha(t.transform) * t.color.a <= 0.01f || PointerInput.Clipped(t.rectTransform)) return null;
-            bool canvas = false;
-            foreach (var c in t.GetComponentsInParent<Canvas>()) { if (!c.enabled) return null; canvas = true; }
-            if (!canvas) return null;
+            if (!Visible(t, t.color.a, t.rectTransform)) return null;
             string s = t.Parsed(t.text);
             if (t.maxVisibleCharacters < s.Length) s = s.Substring(0, Math.Max(0, t.maxVisibleCharacters));
             s = string.Join(" / ", s.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0));
             return s.Length > 0 ? s : null;
+        }
+
+        // Active and enabled, its alpha times every CanvasGroup's above 0.01, on the screen, under enabled canvases only.
+        static bool Visible(Behaviour c, float alpha, RectTransform rt)
+        {
+            if (!c.isActiveAndEnabled || PointerInput.Alpha(c.transform) * alpha <= 0.01f || PointerInput.Clipped(rt)) return false;
+            bool canvas = false;
+            foreach (var cv in c.GetComponentsInParent<Canvas>()) { if (!cv.enabled) return false; canvas = true; }
+            return canvas;
         }
     }
 
@@ -183,12 +192,28 @@ namespace UnityEngine.UI
 
         static GameObject Raycast(Vector2 p) => Raycast(Targets(DrawOrder()), p);
 
-        // Active, interactable, and the pointer at its centre would land on it or on something inside it.
-        internal static bool Clickable(Button b, List<(GameObject, Rect, Rect)> targets)
+        // Where to try a press, as fractions of a button's on-screen rectangle: its centre, then inside its edges and corners.
+        static readonly Vector2[] s_Probes =
         {
+            new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.02f), new Vector2(0.5f, 0.98f), new Vector2(0.02f, 0.5f), new Vector2(0.98f, 0.5f),
+            new Vector2(0.02f, 0.02f), new Vector2(0.98f, 0.02f), new Vector2(0.02f, 0.98f), new Vector2(0.98f, 0.98f),
+        };
+
+        // Active, interactable, and at one of the probe points the pointer would land on it or on something inside it;
+        // point is the first such point.
+        internal static bool Clickable(Button b, List<(GameObject, Rect, Rect)> targets, out Vector2 point)
+        {
+            point = default;
             if (!b.IsActive() || !b.IsInteractable()) return false;
-            var hit = Raycast(targets, ScreenRect((RectTransform)b.transform).center);
-            return hit != null && hit.transform.IsChildOf(b.transform);
+            Rect r = ScreenRect((RectTransform)b.transform);
+            Vector2 min = Vector2.Max(r.min, Vector2.zero), max = Vector2.Min(r.max, new Vector2(Screen.width, Screen.height));
+            foreach (var f in s_Probes)
+            {
+                point = new Vector2(Mathf.Lerp(min.x, max.x, f.x), Mathf.Lerp(min.y, max.y, f.y));
+                var hit = Raycast(targets, point);
+                if (hit != null && hit.transform.IsChildOf(b.transform)) return true;
+            }
+            return false;
         }
 
         static List<T> Handlers<T>(GameObject go) where T : class, IEventSystemHandler
