@@ -81,7 +81,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (m_Destroyed || !gameObject.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                Debug.LogError("StartCoroutine on '" + name + "': its object is inactive or destroyed, so no routine runs.");
                 return null;
             }
             var co = new Coroutine(this, routine);

@@ -26,7 +26,7 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Prev = new HashSet<KeyCode>(),
-            s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>(), s_ReleaseNext = new HashSet<KeyCode>(), s_Pressed = new HashSet<KeyCode>();
+            s_Down = new HashSet<KeyCode>(), s_ReleaseNext = new HashSet<KeyCode>(), s_Pressed = new HashSet<KeyCode>();
         static Vector2 s_Wheel, s_PendingWheel;
 
         public static Vector3 mousePosition { get; private set; }
@@ -40,10 +40,8 @@ namespace UnityEngine
         // The state seen by the frame (taken when it began); changes made between frames show in the next one.
         public static bool GetKey(KeyCode key) => s_Prev.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         // For the host and the UI part: the pointer position in screen pixels (origin bottom-left) and button state.
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
@@ -65,9 +63,8 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            s_Down.Clear(); s_Up.Clear();
+            s_Down.Clear();
             foreach (var k in s_Held) if (!s_Prev.Contains(k)) s_Down.Add(k);
-            foreach (var k in s_Prev) if (!s_Held.Contains(k)) s_Up.Add(k);
             s_Down.UnionWith(s_Pressed);
             s_Pressed.Clear();
             s_Prev.Clear(); s_Prev.UnionWith(s_Held);
@@ -83,7 +80,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            s_Held.Clear(); s_Prev.Clear(); s_Down.Clear(); s_Up.Clear(); s_ReleaseNext.Clear(); s_Pressed.Clear();
+            s_Held.Clear(); s_Prev.Clear(); s_Down.Clear(); s_ReleaseNext.Clear(); s_Pressed.Clear();
             s_Wheel = s_PendingWheel = Vector2.zero;
             mousePosition = default;
         }

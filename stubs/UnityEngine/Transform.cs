@@ -69,7 +69,7 @@ namespace UnityEngine
 
         public virtual Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { set => m_LocalRotation = Quaternion.Euler(value); }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
         public Quaternion rotation => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;

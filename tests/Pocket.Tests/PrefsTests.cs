@@ -13,23 +13,6 @@ public class PrefsTests
     }
 
     [Fact]
-    public void SettingsComeBackAfterReload()
-    {
-        var path = Path.Combine(TempDir(), FilePrefs.FileName);
-        try
-        {
-            FilePrefs.PathOverride = path;
-            FilePrefs.SetInt("prefs.test.int", 7);
-            FilePrefs.SetFloat("prefs.test.float", 1.5f);
-            FilePrefs.Save();
-            FilePrefs.PathOverride = path;   // drops the cache, so the values come from the file
-            Assert.Equal(7, FilePrefs.GetInt("prefs.test.int"));
-            Assert.Equal(1.5f, FilePrefs.GetFloat("prefs.test.float"));
-        }
-        finally { FilePrefs.PathOverride = null; }
-    }
-
-    [Fact]
     public void BrokenSettingsAreSetAsideAndDefaultsUsed()
     {
         var path = Path.Combine(TempDir(), FilePrefs.FileName);

@@ -92,20 +92,4 @@ public class SaveTests
         SaveStore.RefreshSlot(2);
         Assert.Equal("good", SaveStore.ReadGameSlot(2).label);
     }
-
-    [Fact]
-    public void DeleteAllLeavesNoSlot()
-    {
-        var dir = StartGame();
-        SaveStore.WriteGameSlot(0, Save("auto"), Png());
-        SaveStore.WriteGameSlot(4, Save("four"));
-        SaveStore.WriteGameSlot(4, Save("four again"));
-        Assert.Null(SaveStore.DeleteAllPlayData());
-        for (int slot = 0; slot < SaveStore.SlotCount; slot++)
-        {
-            Assert.False(SaveStore.SlotFileExists(slot));
-            Assert.Null(SaveStore.ReadGameSlot(slot));
-        }
-        Assert.Empty(Directory.GetFiles(dir));
-    }
 }

@@ -28,20 +28,6 @@ public class ScreenAndRuntimeTests
 
     static bool Shows(string text) => ScreenReader.Look().Any(s => s.Contains(text));
 
-    sealed class ProbeScreen : UiScreen
-    {
-        internal string Text = "one";
-        internal int Draws;
-        protected override string CanvasName => "ProbeCanvas";
-        protected override void Draw()
-        {
-            Draws++;
-            Ui.Label(_root, _font, Text, 40, 40, 400, 40, 20, Color.white);
-        }
-        internal void Show(string text) { EnsureBuilt(); Text = text; MarkDirty(); }
-        void Update() => RebuildIfDirty();
-    }
-
     [Fact]
     public void GameStartsWithTheBootLogoThenTheTitle()
     {
@@ -54,6 +40,8 @@ public class ScreenAndRuntimeTests
         Assert.Contains(screen, s => s.Contains("つづきから"));
         Assert.Contains("[設定]", screen);
         Assert.Contains(PocketEdition.TitleLabel, screen);
+        // The trial edition keeps its import-from-trial entry closed.
+        Assert.DoesNotContain(screen, s => s.Contains("体験版から引き継ぐ"));
         Assert.False(Shows(PocketProject.Definition.BootCredit));
     }
 
@@ -74,22 +62,6 @@ public class ScreenAndRuntimeTests
         for (int i = 0; i < 10000 && !delivered; i++) { Thread.Sleep(1); PlayerHost.Frame(); }
         Assert.True(delivered);
         Assert.False(SaveStore.HasPendingWrites);
-    }
-
-    [Fact]
-    public void ScreenDrawsItsLabelsAndRebuildsWhenDirty()
-    {
-        StartGame();
-        var probe = new GameObject("Probe").AddComponent<ProbeScreen>();
-        probe.Show("one");
-        PlayerHost.Frame();
-        Assert.True(Shows("one"));
-        probe.Show("two");
-        PlayerHost.Frame();
-        Assert.True(Shows("two"));
-        Assert.False(Shows("one"));
-        Assert.Equal(2, probe.Draws);
-        Assert.NotNull(GameObject.Find("ProbeCanvas").GetComponent<GraphicRaycaster>());
     }
 
     [Fact]

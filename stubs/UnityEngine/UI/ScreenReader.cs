@@ -266,7 +266,6 @@ namespace UnityEngine.UI
                 if (hit != null)
                 {
                     var pressed = ExecuteHierarchy<IPointerDownHandler>(hit, h => h.OnPointerDown(data)) ?? HandlerOf<IPointerClickHandler>(hit);
-                    Execute<IInitializePotentialDragHandler>(HandlerOf<IDragHandler>(hit), h => h.OnInitializePotentialDrag(data));
                     Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
                     if (pressed != null && pressed == HandlerOf<IPointerClickHandler>(hit))
                         Execute<IPointerClickHandler>(pressed, h => h.OnPointerClick(data));
