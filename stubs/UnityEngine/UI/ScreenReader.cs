@@ -36,8 +36,8 @@ namespace UnityEngine.UI
         }
 
         // Clicks the first button in draw order whose shown label or name contains text and that can be clicked: the
-        // pointer goes to a point of it where it would take the press (its centre first), button 0 is down for one frame (events delivered before that frame's Updates),
-        // then released the frame after.
+        // pointer goes to a point of it where it would take the press (its centre first), button 0 is down for one
+        // frame (events delivered before that frame's Updates), then released the frame after.
         public static bool Click(string text)
         {
             var order = PointerInput.DrawOrder();

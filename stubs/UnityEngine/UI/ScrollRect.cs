@@ -67,17 +67,19 @@ namespace UnityEngine.UI
                     back *= 1f - Mathf.Exp(-Time.unscaledDeltaTime / Mathf.Max(0.001f, elasticity));
                 SetContentAnchoredPosition(content.anchoredPosition + new Vector2(0f, back));
             }
-            Heights(out float contentHeight, out float viewHeight);
+            Span(out float bottom, out float top, out float viewBottom, out float viewTop);
+            float contentHeight = top - bottom, viewHeight = viewTop - viewBottom;
             var now = new Vector3(content.anchoredPosition.y, contentHeight, viewHeight);
             if (now != m_Reported)
             {
                 m_Reported = now;
+                float position = Normalized(bottom, top, viewBottom, viewTop);
                 if (verticalScrollbar != null)
                 {
                     verticalScrollbar.size = contentHeight > 0f ? Mathf.Clamp01(viewHeight / contentHeight) : 1f;
-                    verticalScrollbar.value = verticalNormalizedPosition;
+                    verticalScrollbar.value = position;
                 }
-                onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+                onValueChanged.Invoke(new Vector2(0f, position));
             }
             if (verticalScrollbar != null)
             {
@@ -86,14 +88,12 @@ namespace UnityEngine.UI
             }
         }
 
-        // 1 with the content's top at the view's top, 0 with its bottom at the view's bottom; 0 when nothing is hidden.
         public float verticalNormalizedPosition
         {
             get
             {
                 Span(out float bottom, out float top, out float viewBottom, out float viewTop);
-                float hidden = (top - bottom) - (viewTop - viewBottom);
-                return hidden > 0f ? (viewBottom - bottom) / hidden : 0f;
+                return Normalized(bottom, top, viewBottom, viewTop);
             }
             set
             {
@@ -103,6 +103,13 @@ namespace UnityEngine.UI
                 float shift = viewBottom - value * hidden - bottom;
                 if (Mathf.Abs(shift) > 0.01f) content.anchoredPosition += new Vector2(0f, shift);
             }
+        }
+
+        // 1 with the content's top at the view's top, 0 with its bottom at the view's bottom; 0 when nothing is hidden.
+        static float Normalized(float bottom, float top, float viewBottom, float viewTop)
+        {
+            float hidden = (top - bottom) - (viewTop - viewBottom);
+            return hidden > 0f ? (viewBottom - bottom) / hidden : 0f;
         }
 
         // How far the content, moved up by dy, must move again to be in range: its top no lower than the view's top
@@ -119,8 +126,8 @@ namespace UnityEngine.UI
         // The content's and the view's lower and upper edges, in the view's own space.
         void Span(out float bottom, out float top, out float viewBottom, out float viewTop)
         {
-            Rect view = View.rect;
-            viewBottom = view.yMin; viewTop = view.yMax;
+            RectTransform view = View;
+            viewBottom = view.rect.yMin; viewTop = view.rect.yMax;
             bottom = top = 0f;
             if (content == null) return;
             var corners = new Vector3[4];
@@ -128,17 +135,10 @@ namespace UnityEngine.UI
             bottom = float.MaxValue; top = float.MinValue;
             foreach (var c in corners)
             {
-                float y = View.InverseTransformPoint(c).y;
+                float y = view.InverseTransformPoint(c).y;
                 bottom = Mathf.Min(bottom, y);
                 top = Mathf.Max(top, y);
             }
-        }
-
-        void Heights(out float contentHeight, out float viewHeight)
-        {
-            Span(out float bottom, out float top, out float viewBottom, out float viewTop);
-            contentHeight = top - bottom;
-            viewHeight = viewTop - viewBottom;
         }
     }
 
