@@ -14,7 +14,8 @@ namespace QuareTor.UI
 
         public void Add(Transform part, float delay)
         {
-            var g = part.GetComponent<CanvasGroup>() ?? part.gameObject.AddComponent<CanvasGroup>();
+            var g = part.GetComponent<CanvasGroup>();
+            if (g == null) g = part.gameObject.AddComponent<CanvasGroup>();
             _parts.Add((g, delay));
         }
 

@@ -58,7 +58,7 @@ namespace QuareTor.UI
             // Longer jumps ease slower: 0.12s for no distance, up to 0.24s at three viewport
             // heights or more, e.g. 300 units in a 200-unit viewport gives 0.18s.
             _duration = Mathf.Lerp(0.12f, 0.24f,
-                Mathf.Clamp01(Mathf.Abs(_target - from) / Mathf.Max(1f, viewport.rect.height * 3f)));
+                Mathf.Clamp01(Mathf.Abs(_target - from) / Mathf.Max(1f, viewport == null ? 0f : viewport.rect.height * 3f)));
             _following = true;
             Touch();
             // Reduced motion and edit mode snap at once and finish through TickFollow so the

@@ -94,7 +94,7 @@ namespace QuareTor.Rendering
 
         static string FilePath
         {
-            get { return _pathOverride ?? _basePathOverride ?? System.IO.Path.Combine(DataDirectory, FileName); }
+            get { return _pathOverride ?? System.IO.Path.Combine(_basePathOverride ?? DataDirectory, FileName); }
         }
 
         /// <summary>保存した回数。「余計な保存が起きていないか」の確認に使う。</summary>
@@ -183,6 +183,8 @@ namespace QuareTor.Rendering
             // |= keeps an existing dirty flag. A key present in both tables is removed from both.
             _dirty |= _ints.Remove(key);
             _dirty |= _floats.Remove(key);
+            // The legacy entry goes too, so a later read does not migrate the deleted value back.
+            PlayerPrefs.DeleteKey(key);
         }
 
         /// <summary>未保存分を書き込む。まとめ設定中(Batch中)はスコープを抜けた時にまとめて保存する。</summary>

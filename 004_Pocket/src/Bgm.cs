@@ -168,6 +168,7 @@ namespace Pocket {
 
 		static void SwapToBack() {
 			(_front, _back) = (_back, _front);
+			_front.Stop();               // まだ下げ途中だった旧背面は止める。前面へ戻して持ち上げない
 			// If the track was still fading in, the fade-out starts from that partial level.
 			_fadeOut = _fadeIn;          // 背面へ送る瞬間、その音量から下げ始める。0 からにすると分かれ目で音が途切れる
 			_fadeIn = 0f;

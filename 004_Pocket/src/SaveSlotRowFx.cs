@@ -163,6 +163,7 @@ namespace Pocket
             // instantly.
             bool replace =
                 _thumbnailBound
+                && _thumb.sprite != null
                 && Application.isPlaying
                 && !GameSettings.ReduceUiMotion
                 && sprite != null;

@@ -614,8 +614,8 @@ namespace Pocket
         {
             // UI の消滅通知に頼らず、セルのイメージ自身へ貼り付けた証明札でこの
             // インスタンスとの依存を外す。
-            var lease = image.GetComponent<SaveThumbLease>() ??
-                        image.gameObject.AddComponent<SaveThumbLease>();
+            var lease = image.GetComponent<SaveThumbLease>();
+            if (lease == null) lease = image.gameObject.AddComponent<SaveThumbLease>();
             lease.Bind(this, sprite);
             image.sprite = sprite;
         }

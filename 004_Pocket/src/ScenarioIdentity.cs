@@ -32,6 +32,7 @@ namespace Pocket
         {
             foreach (var s in data.sections)
             {
+                if (s.lines == null) continue;
                 foreach (var l in s.lines)
                 {
                     // Only null or empty ids are replaced. An id that is already set is kept even

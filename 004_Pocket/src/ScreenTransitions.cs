@@ -298,9 +298,9 @@ namespace Pocket
                     "CrossfadeFx", typeof(Canvas), typeof(GraphicRaycaster));
                 Canvas c = go.GetComponent<Canvas>();
                 c.renderMode = RenderMode.ScreenSpaceOverlay;
-                // A high fixed sorting order so the grab draws over the ordinary interface
-                // canvases.
-                c.sortingOrder = 32850;
+                // A high fixed sorting order, within the 16-bit range, so the grab draws over the
+                // ordinary interface canvases.
+                c.sortingOrder = 32000;
 
                 var raw = new GameObject("Shot", typeof(RectTransform), typeof(RawImage))
                     .GetComponent<RawImage>();

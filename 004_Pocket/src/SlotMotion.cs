@@ -52,7 +52,7 @@ internal sealed class SlotMotion : MonoBehaviour {
 		if (Instant || ModalFx.Elapsed("slots") > 0.24f) return;
 		// Fading to 0 and then to 1 makes the second call animate from 0; the delay pushes its
 		// start later so cells stagger.
-		Fade(0f); Fade(1f); _fadeAt += delay;
+		Fade(0f); _group.alpha = 0f; Fade(1f); _fadeAt += delay;
 		// Fade(0) switched input off, so it is restored while the cell is still transparent.
 		_group.blocksRaycasts = _group.interactable = true;
 	}

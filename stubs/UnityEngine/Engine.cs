@@ -147,12 +147,13 @@ namespace UnityEngine
         public static bool supportsAsyncGPUReadback => false;
     }
 
-    // The game only reads them and nothing here writes them: every key is absent.
+    // The game only reads and deletes them and nothing here writes them: every key is absent.
     public static class PlayerPrefs
     {
         public static bool HasKey(string key) => false;
         public static int GetInt(string key, int defaultValue = 0) => defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => defaultValue;
+        public static void DeleteKey(string key) { }
     }
 
     // Writes to standard error.

@@ -25,6 +25,17 @@ public class PrefsTests
             Assert.Equal("not json", File.ReadAllText(FilePrefs.QuarantinedPath));
         }
         finally { FilePrefs.PathOverride = null; }
+
+        // A base path override is the data folder that holds settings.json.
+        var dir = TempDir();
+        try
+        {
+            FilePrefs.BasePathOverride = dir;
+            FilePrefs.SetInt("prefs.test.int", 4);
+            FilePrefs.Save();
+            Assert.Contains("prefs.test.int", File.ReadAllText(Path.Combine(dir, FilePrefs.FileName)));
+        }
+        finally { FilePrefs.BasePathOverride = null; }
     }
 
     [Fact]

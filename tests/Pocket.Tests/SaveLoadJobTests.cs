@@ -60,6 +60,15 @@ public class SaveLoadJobTests
         PlayerHost.Press(KeyCode.Escape);
         PlayerHost.Wait(1f);
         Click("セーブ");
+        // With no slot focused, a step up lands on the page's last slot; a thumbnail that
+        // replaces the empty mark shows no blank white box.
+        PlayerHost.Press(KeyCode.UpArrow);
+        PlayerHost.Wait(0.5f);
+        PlayerHost.Press(KeyCode.Return);
+        Until("[セーブ 5]");
+        Assert.DoesNotContain(GameObject.Find("SlotRow").transform.parent.GetComponentsInChildren<Image>(),
+            i => i.sprite == null && i.color == Color.white);
+        PlayerHost.Wait(1.5f);
         Click("ここに保存");
         Until("保存しました");
         var png = File.ReadAllBytes(Path.Combine(SaveStore.SaveDirectory, "save_1.png"));

@@ -51,6 +51,12 @@ public class ScreenAndRuntimeTests
         StartAtTitle();
         var bgm = GlobalRuntime.Instance.GetComponents<AudioSource>().Single(s => s.isPlaying);
         Assert.Equal(GameSettings.BgmScaled(UiSfx.Profile.BgmVolume), bgm.volume, 3);
+        // A stop while the previous track is still fading out leaves no track playing.
+        Bgm.Play("intro");
+        PlayerHost.Wait(0.2f);
+        Bgm.Stop();
+        PlayerHost.Wait(3f);
+        Assert.DoesNotContain(GlobalRuntime.Instance.GetComponents<AudioSource>(), s => s.isPlaying);
 
         bool delivered = false;
         SaveStore.WriteGameSlotWithResultAsync(3, new GameSaveData
