@@ -12,9 +12,9 @@ public sealed class DialogueChoice {
     public string tag;
     public List<DialogueLine> lines;
 
-    public DialogueChoice(string label, string next) {
+    public DialogueChoice(string label, string jumpTo) {
         this.label = label;
-        jumpTo = next;
+        this.jumpTo = jumpTo;
     }
 }
 }
