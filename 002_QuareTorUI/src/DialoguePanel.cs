@@ -2509,7 +2509,7 @@ namespace QuareTor.UI
             _opp.Apply(eased);
         }
 
-        void StartShake(bool side, float amp = 1f) { _screenEffects.StartShake(side, amp); }
+        void StartShake(bool opponentSide, float amp = 1f) { _screenEffects.StartShake(opponentSide, amp); }
         void AnimateShake(float dt) { _screenEffects.AnimateShake(dt); }
         void StartFlash() { _screenEffects.StartFlash(); }
         void AnimateFlash(float dt) { _screenEffects.AnimateFlash(dt); }
@@ -2976,10 +2976,10 @@ namespace QuareTor.UI
             ClearChoiceGroup();
             if (WaitForLine(next, _skipMode)) return true;
             if (!empty && TryBeginCgExit(next)) return true;
-            bool advanced = !empty && CanAdvanceInPlace(next);
+            bool inPlace = !empty && CanAdvanceInPlace(next);
             // In skip mode the next line enters without effects or audio.
             EnterLine(next, _skipMode, _skipMode);
-            if (advanced) RefreshLineInPlace();
+            if (inPlace) RefreshLineInPlace();
             else needsRebuild = true;
             return true;
         }
