@@ -264,8 +264,7 @@ namespace QuareTor.UI
                 // Before Draw has created the image only the stored sprite changes; Draw picks it
                 // up later.
                 if (_img == null) return;
-                Sprite current = CurrentSpriteFrame();
-                ApplyFrame(current);
+                ApplyFrame(CurrentSpriteFrame());
             }
 
             void BeginSwapFade(Sprite from)
