@@ -440,9 +440,9 @@ namespace QuareTor.UI
                 if (_rt.localScale != targetScale) _rt.localScale = targetScale;
                 // 聞き手は暗く、話者は白へ。絵が無いときは色板で示す。
                 Color c = UiTheme.ListenerTint;
-                Color target = _img.sprite != null ? Color.Lerp(c, Color.white, lit) : Color.Lerp(new Color(0.2f, 0.2f, 0.24f), new Color(FxDuration, 0.38f, 0.34f), lit);
+                Color target = _img.sprite != null ? Color.Lerp(c, Color.white, lit) : Color.Lerp(new Color(0.2f, 0.2f, 0.24f), new Color(0.42f, 0.38f, 0.34f), lit);
                 // 反転の途中は暗くする
-                float frontness = Mathf.Lerp(FxDuration, 1f, Mathf.Abs(animatedSign));
+                float frontness = Mathf.Lerp(0.42f, 1f, Mathf.Abs(animatedSign));
                 target.r *= frontness; target.g *= frontness; target.b *= frontness;
                 // Alpha multiplies the shared panel entrance with the standee's own entrance, so
                 // either can keep the standee hidden.
