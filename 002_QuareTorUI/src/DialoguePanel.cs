@@ -32,9 +32,9 @@ namespace QuareTor.UI
         const float NamePlateRadius = 10f;
         static Color NamePlateLine => new Color(1f, 1f, 1f, 0.08f);
 
-        public const float PillTopY = 22f;
-        public const float PillHeight = 46f;
-        public const float PillRightX = 1256f;
+        public const float PillTopY = DialogueChrome.PillTopY;
+        public const float PillHeight = DialogueChrome.PillHeight;
+        public const float PillRightX = DialogueChrome.PillRightX;
         public static float ControlPillsBottom => DialogueChrome.ControlPillsBottom;
 
         // 会話ログの窓
@@ -65,7 +65,7 @@ namespace QuareTor.UI
         /// Width left for body text after both paddings, the wider CG cue cursor box and 8 px
         /// between text and cursor.
         /// </summary>
-        public static float BodyWidth => DialogueLayout.Current.WindowWidth - DialogueLayout.Current.WindowPadding * 2f - CursorBoxCue - 8f;
+        public static float BodyWidth => DialogueLayout.Current.WindowWidth - DialogueLayout.Current.WindowPadding * 2f - CursorBoxCue - CursorGap;
         public static int BodyFontSize => DialogueLayout.Current.BodyFontSize;
         static float ChoiceW => DialogueLayout.Current.ChoiceWidth;
         static float ChoiceH => DialogueLayout.Current.ChoiceHeight;
@@ -85,7 +85,7 @@ namespace QuareTor.UI
             public float LineSpacing, BodyH;
             public float Right => X + W;
             public float Bottom => Y + H;
-            public float BodyW => W - PadX * 2f - CursorBoxCue - 8f;
+            public float BodyW => W - PadX * 2f - CursorBoxCue - CursorGap;
         }
         internal WindowMetrics Win
         {
