@@ -92,7 +92,7 @@ namespace QuareTor.UI
             // Selection and playing are snapped rather than eased, so a recycled row never
             // animates from the previous line's state.
             this.fx.Bind(i == selected, i == voiceIndex);
-            _waveMotion.Reset(i == voiceIndex);
+            _waveMotion.ResetTo(i == voiceIndex);
         }
 
         /// <summary>Switches the voice chip between play and stop and drives its wave.</summary>

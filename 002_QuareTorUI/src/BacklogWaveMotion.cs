@@ -11,8 +11,8 @@ namespace QuareTor.UI
         private RectTransform[] _bars;
         private bool _playing;
         private float _amount;
-        internal void Init(RectTransform[] bars) { _bars = bars; Reset(false); }
-        internal void Reset(bool playing)
+        internal void Init(RectTransform[] bars) { _bars = bars; ResetTo(false); }
+        internal void ResetTo(bool playing)
         {
             _playing = playing; _amount = 0f;
             for (int i = 0; i < _bars.Length; i++) Paint(i, 6 + i * 3);
