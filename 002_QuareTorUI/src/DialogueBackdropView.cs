@@ -137,8 +137,8 @@ namespace QuareTor.UI
             {
                 // Old image fades out over _enter 0..0.5, e.g. 0.25 → eased 0.5 of its captured
                 // opacity.
-                float oOpaque = _prevOpacity * (1f - Easing.EaseInOutCubic(Mathf.Clamp01(_enter * 2f)));
-                Ui.SetColor(_prevImg, new Color(1f, 1f, 1f, oOpaque));
+                float prevAlpha = _prevOpacity * (1f - Easing.EaseInOutCubic(Mathf.Clamp01(_enter * 2f)));
+                Ui.SetColor(_prevImg, new Color(1f, 1f, 1f, prevAlpha));
             }
             Ui.SetColor(_img, new Color(1f, 1f, 1f, a));
             // Eases out to a scale of 1 + StillDriftAmount, a slow zoom on the still.
