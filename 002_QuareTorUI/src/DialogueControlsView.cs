@@ -399,11 +399,11 @@ namespace QuareTor.UI
                 1.5f).gameObject.name = "Rim";
             _badgeLabel.transform.SetParent(bgo.transform, false);
             Ui.PlaceTopLeft((RectTransform)_badgeLabel.transform, pad, 0, labelWidth, 48f);
-            Image markAnalogFocusRing = Ui.RoundOutline(bgo.transform, UiTheme.GoldAt(0.95f), -2, -2,
+            Image analogFocusRing = Ui.RoundOutline(bgo.transform, UiTheme.GoldAt(0.95f), -2, -2,
                 bw + 4f, 52f,
                 13f, 2);
-            markAnalogFocusRing.gameObject.name = "Focus";
-            markAnalogFocusRing.enabled = false;
+            analogFocusRing.gameObject.name = "Focus";
+            analogFocusRing.enabled = false;
             _badgeMarks = new Image[3];
             Color markColor = new(1f, 0.88f, 0.72f, 0.78f);
             float markY = 18;
