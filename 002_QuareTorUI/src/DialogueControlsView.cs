@@ -217,23 +217,23 @@ namespace QuareTor.UI
             _pillGroups.Clear();
             _badgeShiftKnown = false;
             _root = root; _font = font; _requests = requests;
-            Ui.MenuBars(Pill("", "DialogueMenu", new System.Action(() => { requests.Menu = true; }), false,
+            Ui.MenuBars(Pill("", "DialogueMenu", () => { requests.Menu = true; }, false,
                 84f).transform,
                 84f, 46f);
-            Pill("履歴", "DialogueLog", new System.Action(() => { requests.BacklogToggle = true; }));
+            Pill("履歴", "DialogueLog", () => { requests.BacklogToggle = true; });
             // The right edge is recorded before the CG pill is placed. The panel aligns itself to
             // the CG pill's right side.
             _cgPillRight = right;
-            _cgPill = Pill(CgPillLabel(), "DialogueCgDisplay", new System.Action(() => { requests.CgDisplayMenu = true; }), false,
+            _cgPill = Pill(CgPillLabel(), "DialogueCgDisplay", () => { requests.CgDisplayMenu = true; }, false,
                 CgPillWidth(font));
             // The index is cached so that ApplyCgPill rewrites the label only when the setting
             // actually changes.
             _cgPillIndex = GameSettings.CgDisplayIndex;
             UiReturnCue.Bind(_cgPill, "dialogue.cg");
-            Pill(UiInputProfile.Touch ? "UIオフ" : "UIオフ(H)", "DialogueHide", new System.Action(() => { requests.Hide = true; }));
+            Pill(UiInputProfile.Touch ? "UIオフ" : "UIオフ(H)", "DialogueHide", () => { requests.Hide = true; });
             _skipPill = Pill(
                 skipMode ? "スキップ ON" : "スキップ OFF", "DialogueSkip",
-                new System.Action(() => { requests.Skip = true; }), skipMode,
+                () => { requests.Skip = true; }, skipMode,
                 Mathf.Max(Ui.PillWidth(font, "スキップ ON"), Ui.PillWidth(font, "スキップ OFF")));
             // 押したら間を置かず切り替える。
             _skipPill.GetComponent<UiButtonHoverFx>().ImmediateCommit = true;
@@ -247,7 +247,7 @@ namespace QuareTor.UI
                 () => { UiSfx.PlayClick(); setFfHeld(true); },
                 () => { setFfHeld(false); });
             _autoPill = Pill(UiInputProfile.Touch ? "オート" : "オート(A)", "DialogueAuto",
-                new System.Action(() => { requests.AutoToggle = true; }), GameSettings.DialogueAuto);
+                () => { requests.AutoToggle = true; }, GameSettings.DialogueAuto);
             _autoLit = GameSettings.DialogueAuto;
             _voiceBadgeClicked = () => { requests.VoiceRepeat = true; };
             DrawBadge(root, font, onBadgeClicked);
@@ -336,14 +336,14 @@ namespace QuareTor.UI
                 // The button is declared before it is assigned so the click closure can refer to
                 // its own button.
                 Button opt = null;
-                opt = Ui.Button(opts, _font, labels[i], i * _cgMenuStep, 0, item, CgMenuBtnH, new System.Action(() =>
+                opt = Ui.Button(opts, _font, labels[i], i * _cgMenuStep, 0, item, CgMenuBtnH, () =>
                 {
                     requests.CgDisplayPick = idx;
                     // Picking an option only marks it as confirmed. The panel stays open until the
                     // request is handled elsewhere.
                     _cgConfirmed = true;
                     UiReturnHighlight.Play(opt);
-                }));
+                });
                 opt.gameObject.name = "CgDisplayOption" + i;
                 Ui.SetFontSize(opt, 20);
                 Ui.StyleButton(opt, Color.clear);
