@@ -187,9 +187,9 @@ namespace QuareTor.UI
         {
             // 右端から左へ順に積む。
             float w = fixedW > 0f ? fixedW : Ui.PillWidth(font, label);
-            Button b = Ui.PillButton(root, font, label, right - w, 22f, w, 46f, 20, onClick,
-                on ? DialogueChrome.PillBgOn : DialogueChrome.PillBg);
-            b.gameObject.name = name; right -= w + 10;
+            Button b = Ui.PillButton(root, font, label, right - w, DialogueChrome.PillTopY, w, DialogueChrome.PillHeight,
+                DialogueChrome.PillFontSize, onClick, on ? DialogueChrome.PillBgOn : DialogueChrome.PillBg);
+            b.gameObject.name = name; right -= w + DialogueChrome.PillGap;
             return b;
         }
         /// <summary>
@@ -200,7 +200,7 @@ namespace QuareTor.UI
         public void Draw(Transform root, Font font, DialogueRequests requests, bool skipMode,
             bool ffHeld, System.Action<bool> setFfHeld, System.Action onBadgeClicked)
         {
-            float right = 1256f;
+            float right = DialogueChrome.PillRightX;
             Button Pill(string label, string name, System.Action onClick, bool on = false, float fixedW = 0f)
             {
                 Button b = DrawPill(root, font, label, name, ref right, onClick, on, fixedW);
@@ -219,7 +219,7 @@ namespace QuareTor.UI
             _root = root; _font = font; _requests = requests;
             Ui.MenuBars(Pill("", "DialogueMenu", () => { requests.Menu = true; }, false,
                 84f).transform,
-                84f, 46f);
+                84f, DialogueChrome.PillHeight);
             Pill("履歴", "DialogueLog", () => { requests.BacklogToggle = true; });
             // The right edge is recorded before the CG pill is placed. The panel aligns itself to
             // the CG pill's right side.
@@ -384,7 +384,7 @@ namespace QuareTor.UI
             float labelWidth = Mathf.Max(new[] { autoWidth + 37f, width("≫≫ スキップ中"), width("≫ 早送り中") });
             float pad = 20;
             float bw = pad * 2 + labelWidth;
-            float bx = 1256f - bw, by = DialogueChrome.ControlPillsBottom;
+            float bx = DialogueChrome.PillRightX - bw, by = DialogueChrome.ControlPillsBottom;
             var bgo = new GameObject("DialogueAutoBadge", typeof(RectTransform), typeof(Button));
             bgo.transform.SetParent(core.transform, false);
             _badgeRt = (RectTransform)bgo.transform; _badgeX = bx; _badgeY = by;
@@ -472,7 +472,7 @@ namespace QuareTor.UI
                 labelWidth = Mathf.Max(labelWidth, preferred);
             }
             float width = pad * 2 + labelWidth;
-            float x = 1256f - width;
+            float x = DialogueChrome.PillRightX - width;
             float y = DialogueChrome.ControlPillsBottom;
             var go = new GameObject("BadgeButton", typeof(RectTransform), typeof(Button));
             go.transform.SetParent(core.transform, false);
@@ -545,7 +545,7 @@ namespace QuareTor.UI
             // the first frame, in quiet mode and outside play mode.
             _badgeShift = !_badgeShiftKnown || _quiet || !Application.isPlaying ? rowShift
                 : Mathf.MoveTowards(_badgeShift, rowShift,
-                    dt * 56f / 0.12f);
+                    dt * DialogueChrome.BadgeRowStep / 0.12f);
             _badgeShiftKnown = true;
             if (_badgeRt != null) Ui.SetAnchored(_badgeRt, new Vector2(_badgeX, -(_badgeY + _badgeShift)));
             float target = on ? 1 : 0;
@@ -573,7 +573,7 @@ namespace QuareTor.UI
             rowShift = 0f; ApplyCgPill(); ApplyCgMenu();
             // The voice badge takes the first row under the pills and then moves the auto badge
             // down one row.
-            if (TickBadge(_voiceBadgeGroup, dt, voiceOn)) { PlaceBadgeRow(_voiceBadgeRt, rowShift); rowShift += 56f; }
+            if (TickBadge(_voiceBadgeGroup, dt, voiceOn)) { PlaceBadgeRow(_voiceBadgeRt, rowShift); rowShift += DialogueChrome.BadgeRowStep; }
         }
 
         private static void PlaceBadgeRow(RectTransform rt, float shift)
