@@ -87,7 +87,7 @@ namespace QuareTor.UI
             _selected = selected;
             _playing = playing;
             enabled = true;
-            if (GameSettings.ReduceUiMotion || !UnityEngine.Application.isPlaying) Tick(1);
+            if (GameSettings.ReduceUiMotion || !Application.isPlaying) Tick(1);
         }
 
         public void Commit()
@@ -119,14 +119,14 @@ namespace QuareTor.UI
             enabled = true;
             // Reduced motion and edit mode apply the hover change immediately instead of waiting
             // for Update.
-            if (GameSettings.ReduceUiMotion || !UnityEngine.Application.isPlaying) Tick(1);
+            if (GameSettings.ReduceUiMotion || !Application.isPlaying) Tick(1);
         }
 
         public void OnPointerExit(PointerEventData e)
         {
             _hover = _pressed = false;
             enabled = true;
-            if (GameSettings.ReduceUiMotion || !UnityEngine.Application.isPlaying) Tick(1);
+            if (GameSettings.ReduceUiMotion || !Application.isPlaying) Tick(1);
         }
         public void OnPointerDown(PointerEventData e)
         {

@@ -218,7 +218,7 @@ namespace QuareTor.UI
             // Null is refused so that Current stays non-null. Since profiles are validated when
             // built, any value stored here has passed those checks.
             Current = profile
-                ?? throw new System.ArgumentNullException(nameof(profile));
+                ?? throw new ArgumentNullException(nameof(profile));
         }
     }
 }
