@@ -176,9 +176,8 @@ namespace QuareTor.UI
         public static Image Shadow(Transform parent, float x, float y, float w, float h, float radius, float alpha,
             float blur, float offsetY)
         {
-            Image img = NewImage(parent, "Shadow", UiSprites.Soft(), new Color(0f, 0f, 0f, alpha),
+            return NewImage(parent, "Shadow", UiSprites.Soft(), new Color(0f, 0f, 0f, alpha),
                 x - blur, y - blur + offsetY, w + blur * 2f, h + blur * 2f);
-            return img;
         }
 
         /// <summary>影と金の縁の付いた角丸の窓。</summary>
