@@ -34,7 +34,7 @@ namespace QuareTor.UI
                 fx._rect.rect.height, 8, true);
             fx._hoverShade.name = "HoverShade";
             fx._outline = Ui.RoundOutline(button.transform, Color.clear, 0, 0, fx._rect.rect.width,
-                fx._rect.rect.height, 8, 1f, fill: false);
+                fx._rect.rect.height, 8, 1f, raycastTarget: false);
             fx._outline.name = "Focus";
             foreach (var full in new[] { fx._wash, fx._hoverShade, fx._outline })
             {
@@ -43,11 +43,11 @@ namespace QuareTor.UI
                 full.rectTransform.offsetMin = full.rectTransform.offsetMax = Vector2.zero;
             }
             // A 3 px bar with a 10 px inset.
-            fx._rail = Ui.Panel(button.transform, Color.clear, 3, 10, 3, 1, fill: false);
+            fx._rail = Ui.Panel(button.transform, Color.clear, 3, 10, 3, 1, raycastTarget: false);
             fx._rail.name = "SelectionRail";
             // Hover's speaker underline.
             fx._hoverUnderline = Ui.Panel(button.transform, Color.clear, 16,
-                Mathf.Max(2f, fx._rect.rect.height - 3f), Mathf.Max(1f, fx._rect.rect.width - 32f), 2, fill: false);
+                Mathf.Max(2f, fx._rect.rect.height - 3f), Mathf.Max(1f, fx._rect.rect.width - 32f), 2, raycastTarget: false);
             fx._hoverUnderline.name = "HoverUnderline";
             // Cancelling hover is routed through exit with a null event, which skips the
             // entry-side test.

@@ -49,7 +49,7 @@ namespace QuareTor.UI
             waveRoot.transform.SetParent(view.voice.transform, false);
             Ui.PlaceTopLeft((RectTransform)waveRoot.transform, 0, 0, 30f, 44f);
             for (int i = 0; i < 3; i++)
-                view.wave[i] = Ui.Panel(waveRoot.transform, UiTheme.GoldAt(0.8f), 12 + i * 4, 15, 2, 14, fill: false).rectTransform;
+                view.wave[i] = Ui.Panel(waveRoot.transform, UiTheme.GoldAt(0.8f), 12 + i * 4, 15, 2, 14, raycastTarget: false).rectTransform;
             view._waveMotion = waveRoot.AddComponent<BacklogWaveMotion>();
             view._waveMotion.Init(view.wave);
             return view;

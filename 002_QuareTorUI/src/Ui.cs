@@ -103,26 +103,26 @@ namespace QuareTor.UI
 
         // --- 面 ---
 
-        /// <summary>四角い面。fill はクリックを受けるかどうか。</summary>
-        public static Image Panel(Transform parent, Color c, float x, float y, float w, float h, bool fill = false)
+        /// <summary>四角い面。raycastTarget はクリックを受けるかどうか。</summary>
+        public static Image Panel(Transform parent, Color c, float x, float y, float w, float h, bool raycastTarget = false)
         {
             Image img = NewImage(parent, "Panel", null, c, x, y, w, h);
-            img.raycastTarget = fill;
+            img.raycastTarget = raycastTarget;
             return img;
         }
 
-        public static Image Round(Transform parent, Color c, float x, float y, float w, float h, float radius, bool fill = false)
+        public static Image Round(Transform parent, Color c, float x, float y, float w, float h, float radius, bool raycastTarget = false)
         {
             Image img = NewImage(parent, "Round", UiSprites.Rounded(radius), c, x, y, w, h);
-            img.raycastTarget = fill;
+            img.raycastTarget = raycastTarget;
             return img;
         }
 
         public static Image RoundOutline(Transform parent, Color c, float x, float y, float w, float h, float radius,
-            float thickness, bool fill = false)
+            float thickness, bool raycastTarget = false)
         {
             Image img = NewImage(parent, "Outline", UiSprites.Ring(radius, thickness), c, x, y, w, h);
-            img.raycastTarget = fill;
+            img.raycastTarget = raycastTarget;
             return img;
         }
 
