@@ -60,18 +60,18 @@ namespace QuareTor.UI
         /// <summary>保存済みの値を読み直す。範囲外の値は範囲に収める。</summary>
         public static void Load()
         {
-            MasterVolume = Volume("masterVolume", 1f);
-            BgmVolume = Volume("bgmVolume", 0.8f);
-            SeVolume = Volume("seVolume", 0.8f);
-            VoiceVolume = Volume("voiceVolume", 1f);
+            MasterVolume = GetFloat01("masterVolume", 1f);
+            BgmVolume = GetFloat01("bgmVolume", 0.8f);
+            SeVolume = GetFloat01("seVolume", 0.8f);
+            VoiceVolume = GetFloat01("voiceVolume", 1f);
             VoiceEnabled = GetInt("voiceEnabled", 1) != 0;
             TextSpeedScale = Mathf.Clamp(GetFloat("textSpeed", 1f), 0.25f, 4f);
             AutoWaitIndex = Mathf.Clamp(GetInt("autoWait", 0), 0, AutoWaitScales.Length - 1);
-            WindowOpacity = Volume("windowOpacity", 0.85f);
+            WindowOpacity = GetFloat01("windowOpacity", 0.85f);
             ReadingSizeIndex = Mathf.Clamp(GetInt("readingSize", 0), 0, ReadingScales.Length - 1);
             CgDisplayIndex = Mathf.Clamp(GetInt("cgDisplay", 0), 0, CgDisplayLabels.Length - 1);
             ReduceUiMotion = GetInt("reduceMotion", 0) != 0;
-            FlashScale = Volume("flashScale", 1f);
+            FlashScale = GetFloat01("flashScale", 1f);
             DialogueAuto = GetInt("dialogueAuto", 0) != 0;
         }
 
@@ -89,7 +89,7 @@ namespace QuareTor.UI
         public static void SetFlashScale(float v) => SaveFloat("flashScale", FlashScale = Mathf.Clamp01(v));
         public static void SetDialogueAuto(bool on) => SaveInt("dialogueAuto", (DialogueAuto = on) ? 1 : 0);
 
-        static float Volume(string key, float fallback) => Mathf.Clamp01(GetFloat(key, fallback));
+        static float GetFloat01(string key, float fallback) => Mathf.Clamp01(GetFloat(key, fallback));
 
         static int GetInt(string key, int fallback) => FilePrefs.GetInt(ReadKey(key), fallback);
         static float GetFloat(string key, float fallback) => FilePrefs.GetFloat(ReadKey(key), fallback);
