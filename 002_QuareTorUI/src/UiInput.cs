@@ -20,8 +20,8 @@ namespace QuareTor.UI
             public Vector2 TouchPosition;   // スクリーン座標（px）
         }
 
-        // Pad buttons A, B and Start (KeyCode.JoystickButton0, 1 and 7).
-        const KeyCode PadA = (KeyCode)330, PadB = (KeyCode)331, PadStart = (KeyCode)337;
+        // Pad buttons A, B and Start.
+        const KeyCode PadA = KeyCode.JoystickButton0, PadB = KeyCode.JoystickButton1, PadStart = KeyCode.JoystickButton7;
 
         static int _frame = -1;
         static bool _confirm, _cancel, _submit, _menu, _toggleUi, _cgToggle, _voiceRepeat, _ctrl, _auto,
