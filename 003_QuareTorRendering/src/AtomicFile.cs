@@ -30,7 +30,7 @@ namespace QuareTor.Rendering
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             string tmp = path + ".tmp";
-            bool writeComplete = false;
+            bool tmpCreated = false;
 
             try
             {
@@ -41,7 +41,7 @@ namespace QuareTor.Rendering
                 {
                     // This is set only once the temp stream has opened, so a temp file this call
                     // could not open is never deleted by the cleanup below.
-                    writeComplete = true;
+                    tmpCreated = true;
                     using (var writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true))
                     {
                         writer.Write(text);
@@ -66,7 +66,7 @@ namespace QuareTor.Rendering
                 // After a successful Replace or Move the temp file no longer exists, so this only
                 // cleans up after a failure. Delete errors are swallowed so the original exception
                 // is the one that propagates.
-                if (writeComplete && File.Exists(tmp))
+                if (tmpCreated && File.Exists(tmp))
                 {
                     try { File.Delete(tmp); } catch (IOException) { } catch (System.UnauthorizedAccessException) { }
                 }
