@@ -458,9 +458,9 @@ namespace Pocket
         {
             // A script change that still partly matches is accepted and resumes at the head of the
             // last matching section; only a total miss fails.
-            if (!_playback.TryRestore(data, out bool textChanged, out string reason))
+            if (!_playback.TryRestore(data, out bool partial, out string reason))
                 return Fail(data, reason);
-            if (textChanged)
+            if (partial)
                 Debug.LogWarning(
                     $"[Save] 脚本が変わって履歴の途中までしか当たらない({reason})。" +
                     $"当たった節の頭から再開します: {data.sceneId}");
@@ -860,9 +860,9 @@ namespace Pocket
             RefreshPrefetchPlan();
 
             ApplyPanelExtras();
-            if (_dialogue.PresentContinuation(previousIndex, out bool standeeChanged))
+            if (_dialogue.PresentContinuation(previousIndex, out bool needsRebuild))
             {
-                if (standeeChanged) MarkDirty();
+                if (needsRebuild) MarkDirty();
                 // Slot 0 is the autosave, written on every section entered; the thumbnail for slot
                 // 0 follows and obeys the revision check in CaptureShot.
                 SaveStore.WriteGameSlotAsync(0, CaptureGameSave()); // オートセーブ(再描画しない)
