@@ -653,7 +653,7 @@ namespace Pocket
             foreach (var ev in restored.Journal)
                 if (ev.type == "pick") Timeline.ChoiceDone.Add(ev.at);
             // 決定直後の保存なら、遷移先へ進む前の再選択を防ぐ。
-            if (restored.ResolvedChoice >= 0) Timeline.ChoiceDone.Add(restored.ResolvedChoice);
+            if (restored.ResolvedChoiceLine >= 0) Timeline.ChoiceDone.Add(restored.ResolvedChoiceLine);
             _journal.Clear();
             _journal.AddRange(restored.Journal);
             partial = restored.Partial;

@@ -16,8 +16,8 @@ namespace Pocket
         public int SectionStart;
         /// <summary>読み戻す行</summary>
         public int Index;
-        /// <summary>Index の選択肢の添字。-1 なら無し</summary>
-        public int ResolvedChoice = -1;
+        /// <summary>Index の行で選択肢を選び済みなら、その行の位置。-1 なら無し</summary>
+        public int ResolvedChoiceLine = -1;
         /// <summary>部分再現</summary>
         public bool Partial;
     }
@@ -65,7 +65,7 @@ namespace Pocket
                 var lines = new List<DialogueLine>(section.lines);
                 int sectionStart = 0;
                 var tags = new List<string>();
-                int resolvedChoice = -1;
+                int resolvedChoiceLine = -1;
                 int applied = 0;
                 var journal = new List<AdvSaveEvent>();
                 int lastAt = -1;
@@ -218,7 +218,7 @@ namespace Pocket
                     at = sectionStart;
                 }
                 if (!partial) foreach (var ev in journal)
-                    if (ev.type == "pick" && ev.at == at) resolvedChoice = at;
+                    if (ev.type == "pick" && ev.at == at) resolvedChoiceLine = at;
                 if (partial && identified)
                 {
                     // Rebuilds a clean save holding only the events before the section head, then
@@ -236,7 +236,7 @@ namespace Pocket
                 result = new AdvRestoreResult
                 {
                     Lines = lines, Tags = tags, Journal = journal, Section = section, State = state,
-                    SectionStart = sectionStart, Index = at, ResolvedChoice = resolvedChoice,
+                    SectionStart = sectionStart, Index = at, ResolvedChoiceLine = resolvedChoiceLine,
                     Partial = partial
                 };
                 return true;
