@@ -64,7 +64,7 @@ namespace Pocket
             if (data.revision < 0) errors.Add(ScenarioIssue.At(null, -1, "脚本の revision は 0 以上"));
             if (data.sections == null) return errors;
 
-            var sections = new HashSet<string>(StringComparer.Ordinal);
+            var lineIds = new HashSet<string>(StringComparer.Ordinal);
             foreach (var s in data.sections)
             {
                 if (s == null) { errors.Add(ScenarioIssue.At(null, -1, "空のセクション")); continue; }
@@ -75,7 +75,7 @@ namespace Pocket
                     if (l == null) { errors.Add(ScenarioIssue.At(s.id, i, "空の行")); continue; }
                     // One set serves every section, so line ids must be unique across the whole
                     // scenario, not just within their section.
-                    check(l.id, sections, "行", s.id, i);
+                    check(l.id, lineIds, "行", s.id, i);
                     if (l.choices == null) continue;
                     // The choice set is rebuilt for each line, so choice ids only need to be
                     // unique within their own line.
