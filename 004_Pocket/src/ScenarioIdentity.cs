@@ -116,16 +116,16 @@ namespace Pocket
             {
                 add(s.id);
                 add(s.next);
-                var lines = s.lines != null ? s.lines.Count : 0;
+                var lineCount = s.lines != null ? s.lines.Count : 0;
                 // The count is written so that moving a line from the end of one section to the
                 // start of the next changes the hash.
-                add(lines.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                add(lineCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 if (s.lines == null) continue;
                 foreach (var l in s.lines)
                 {
                     add(l.id);
-                    var choices = l.choices != null ? l.choices.Count : 0;
-                    add(choices.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    var choiceCount = l.choices != null ? l.choices.Count : 0;
+                    add(choiceCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
                     if (l.choices == null) continue;
                     foreach (var c in l.choices)
                     {
