@@ -99,7 +99,7 @@ namespace Pocket
                 Standee(context.Scene.player.standeePath);
                 Standee(context.Scene.opp.standeePath);
                 if (!string.IsNullOrEmpty(context.Scene.backgroundId))
-                    paths.Add("Art/Bg/" + context.Scene.backgroundId);
+                    paths.Add(Art.BgRoot + context.Scene.backgroundId);
             }
             Standee(context.StandeeId);
             DialogueStageState<DialogueLine> visible = context.Visible;
