@@ -114,14 +114,14 @@ namespace Pocket
             if (ArtResourceCatalog.TryGet(folder, out var kind) && kind == ArtResourceCatalog.Kind.Still)
                 yield break;
             bool hasCatalog = ArtResourceCatalog.TryGet(folder, out kind);
-            // A catalogued entry without the Frames flag is passed on as drawnRequired so the
+            // A catalogued entry without the Frames flag is passed on as skipFrames so the
             // cache can skip the frame search.
-            var drawnRequired = hasCatalog && (kind & ArtResourceCatalog.Kind.Frames) == 0;
+            var skipFrames = hasCatalog && (kind & ArtResourceCatalog.Kind.Frames) == 0;
 
             yield return _cgMotions.WarmAsync(path, folder, name,
                 drawn => CgFrames(path, folder, name, drawn),
                 store => LoadClipAsync(folder, store),
-                drawnRequired);
+                skipFrames);
         }
 
         /// <summary>
