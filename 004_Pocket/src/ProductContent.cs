@@ -194,9 +194,9 @@ namespace Pocket
                         messages.Add(scene.id + ": " + issue.message);
                     if (readText != null)
                     {
-                        var csv = readText(scene.id);
-                        if (csv == null) messages.Add("脚本の本文が読めません: " + scene.id);
-                        else foreach (var issue in ScenarioKeys.Validate(csv))
+                        var json = readText(scene.id);
+                        if (json == null) messages.Add("脚本の本文が読めません: " + scene.id);
+                        else foreach (var issue in ScenarioKeys.Validate(json))
                             messages.Add(scene.id + ": " + issue.message);
                     }
                 }
