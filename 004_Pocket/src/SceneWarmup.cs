@@ -88,10 +88,10 @@ namespace Pocket
 
             void AddStandee(string path)
             {
-                string hat, outfit;
+                string chara, state;
                 // Paths that do not parse as a standee are dropped rather than warmed as plain
                 // images.
-                if (string.IsNullOrEmpty(path) || !Art.TryParseStandee(path, out hat, out outfit))
+                if (string.IsNullOrEmpty(path) || !Art.TryParseStandee(path, out chara, out state))
                     return;
                 // 鍵にそろえた表記で渡す。
                 Add(Art.StandeeKey(path));
