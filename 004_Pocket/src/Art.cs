@@ -43,7 +43,7 @@ namespace Pocket
         /// This prefix must stay equal to StandeeKeyPrefix, since logical standee paths are turned
         /// into budget keys through this cache.
         /// </summary>
-        static readonly SequenceCache _standees = new SequenceCache("standee:");
+        static readonly SequenceCache _standees = new SequenceCache(StandeeKeyPrefix);
 
         public static string StandeeKey(string standee) => StandeeKeyPrefix + standee;
 

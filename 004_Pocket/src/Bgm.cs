@@ -15,7 +15,7 @@ namespace Pocket {
 		/// <summary>
 		/// BGM を読み込む Resources 内のフォルダ。
 		/// </summary>
-		public const string Root = "Audio/Bgm/";
+		public const string Root = Art.BgmRoot;
 		/// <summary>
 		/// 既定のフェード秒数。
 		/// </summary>

@@ -163,7 +163,7 @@ namespace Pocket
             {
                 // The map path is built from mapId. With no mapId it becomes "Art/Map/" plus the
                 // scene id.
-                var map = "Art/Map/" + scene.mapId;
+                var map = Art.MapRoot + scene.mapId;
                 if (seen.Add(map)) yield return map;
                 foreach (var path in scene.warmArtPaths)
                     if (seen.Add(path)) yield return path;
@@ -220,12 +220,12 @@ namespace Pocket
             {
                 // Standee keys are rewritten to their Art/Standee/ resource path before checking.
                 // Other paths are checked exactly as written.
-                Need("登録簿", "先読み", Art.TryStandeeKey(path, out var key) ? "Art/Standee/" + key : path);
+                Need("登録簿", "先読み", Art.TryStandeeKey(path, out var key) ? Art.StandeeRoot + key : path);
             }
             foreach (var cast in Casts)
             {
-                if (!string.IsNullOrEmpty(cast.standee)) Need("人物 " + cast.id, "standee", "Art/Standee/" + cast.standee);
-                if (!string.IsNullOrEmpty(cast.fallbackStandee)) Need("人物 " + cast.id, "fallbackStandee", "Art/Standee/" + cast.fallbackStandee);
+                if (!string.IsNullOrEmpty(cast.standee)) Need("人物 " + cast.id, "standee", Art.StandeeRoot + cast.standee);
+                if (!string.IsNullOrEmpty(cast.fallbackStandee)) Need("人物 " + cast.id, "fallbackStandee", Art.StandeeRoot + cast.fallbackStandee);
             }
             foreach (var scene in Scenes)
             {

@@ -40,8 +40,8 @@ namespace Pocket
                 yield break;
             }
             // WarmCgAsync takes the path relative to the CG folder, e.g. "Art/Cg/x" becomes "x".
-            if (path.StartsWith("Art/Cg/"))
-                yield return Art.WarmCgAsync(path.Substring("Art/Cg/".Length));
+            if (path.StartsWith(Art.CgRoot))
+                yield return Art.WarmCgAsync(path.Substring(Art.CgRoot.Length));
             else
                 yield return Art.WarmAsync(path);
         }
@@ -97,7 +97,7 @@ namespace Pocket
                 Add(Art.StandeeKey(path));
             }
 
-            if (!string.IsNullOrEmpty(data.bg)) Add("Art/Bg/" + data.bg);
+            if (!string.IsNullOrEmpty(data.bg)) Add(Art.BgRoot + data.bg);
 
             // 対戦する二人の立ち絵。
             AddStandee(CastPath(data.player));
