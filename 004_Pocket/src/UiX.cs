@@ -105,7 +105,7 @@ namespace Pocket
             root.transform.SetParent(go.transform, false);
             Ui.PlaceTopLeft((RectTransform)root.transform, 0, 0, 1280, 720);
 
-            float w = Ui.TextWidth((Font)null, message, Ui.Fs(14), FontStyle.Normal);
+            float w = Ui.TextWidth(null, message, Ui.Fs(14), FontStyle.Normal);
             // The box is the text width plus 56 of padding, capped at 1200. For example, text 300
             // wide gives a box 356 wide at x 462.
             float boxW = Mathf.Min(1200, w + 56);
