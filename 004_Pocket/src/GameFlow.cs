@@ -294,8 +294,7 @@ namespace Pocket {
 			GameSaveData restore, bool near = false) {
 			if (ScreenTransitions.SwapBusy) return false;
 			var previous = Current;
-			GameFlowRuntime next;
-			next = new GameFlowRuntime(session);
+			var next = new GameFlowRuntime(session);
 			// Checkpoint steps are saved to slot 0 before the screen changes; if that write fails,
 			// nothing changes.
 			if (session.Step.Checkpoint && !SaveStore.WriteGameSlot(0,
