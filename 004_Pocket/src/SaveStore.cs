@@ -80,7 +80,7 @@ namespace Pocket
                 LastError = "保存先を確認してください。";
                 onDone?.Invoke(new ManualSaveResult(
                     new SlotWriteResult(false, png != null && png.Length != 0,
-                        thumbnailEncoded: false, failureReason: LastError),
+                        thumbnailWritten: false, failureReason: LastError),
                     systemSucceeded: null));
                 return;
             }

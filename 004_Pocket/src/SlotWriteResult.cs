@@ -9,12 +9,12 @@ namespace Pocket
         /// <summary>null なら全部書けた。サムネイルだけの失敗でも入る。</summary>
         public string Error { get; }
 
-        public SlotWriteResult(bool slotWritten, bool thumbnailRequested, bool thumbnailEncoded,
+        public SlotWriteResult(bool slotWritten, bool thumbnailRequested, bool thumbnailWritten,
             string failureReason)
         {
             SlotWritten = slotWritten;
             ThumbnailRequested = thumbnailRequested;
-            ThumbnailWritten = thumbnailEncoded;
+            ThumbnailWritten = thumbnailWritten;
             Error = failureReason;
         }
     }
