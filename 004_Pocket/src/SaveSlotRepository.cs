@@ -189,7 +189,7 @@ namespace Pocket
         /// </summary>
         static bool ValidWrite(int slot, GameSaveData data)
         {
-            return data != null && slot >= 0 && slot < 16;
+            return data != null && slot >= 0 && slot < SaveStore.SlotCount;
         }
 
         static SlotWriteResult InvalidWrite(byte[] png)
@@ -340,7 +340,7 @@ namespace Pocket
             data = null;
             SaveStore.DrainPendingWrites();
             GameSaveData latest = null;
-            for (var i = 0; i < 16; i++)
+            for (var i = 0; i < SaveStore.SlotCount; i++)
             {
                 var candidate = ReadGameForDisplay(i);
                 if (candidate?.dialogue != null && SaveChronology.Compare(candidate, latest) > 0)

@@ -56,7 +56,7 @@ namespace Pocket
             _rows.Clear();
             // Make one null entry per slot (the autosave plus 15 manual). Rows are created lazily
             // by EnsurePageRows.
-            for (int i = 0; i < 16; i++) _rows.Add(null);
+            for (int i = 0; i < SaveStore.SlotCount; i++) _rows.Add(null);
             _font = font;
             _pageButtons.Clear();
             _buttonRims.Clear();
@@ -426,7 +426,7 @@ namespace Pocket
         private bool Available(int slot)
         {
             // Only 16 slots exist: the autosave plus three pages of five.
-            if (slot < 0 || slot >= 16) return false;
+            if (slot < 0 || slot >= SaveStore.SlotCount) return false;
             // During play the snapshot from the last draw is used. Outside play mode there is no
             // snapshot, so the slot is read directly.
             return Application.isPlaying && _snapshot != null

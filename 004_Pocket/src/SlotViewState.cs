@@ -24,7 +24,7 @@ internal sealed class SlotViewState {
 	/// <summary>
 	/// Index 0 plus 15 paged slots; entries are indexed by slot number, not by display position.
 	/// </summary>
-	internal readonly Entry[] Entries = new Entry[16];
+	internal readonly Entry[] Entries = new Entry[SaveStore.SlotCount];
 	internal int Latest { get; private set; } = -1;
 
 	internal static SlotViewState Read(int justSaved, bool asynchronous = false, int page = 0) {
