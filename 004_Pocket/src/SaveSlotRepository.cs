@@ -92,7 +92,7 @@ namespace Pocket
                             return text;
                         }
                     }
-                    catch (IOException) when (attempt < 3)
+                    catch (IOException) when (attempt < AtomicSaveFile.ReadAttempts)
                     {
                         Thread.Sleep(20 * attempt);
                     }

@@ -32,7 +32,7 @@ internal sealed class SlotViewState {
 		GameSaveData newest = null;
 		for (var i = 0; i < state.Entries.Length; i++) {
 			// Page rotation over slots 1–15: page 1, i = 1 gives 1 + (5 + 0) % 15 = slot 6.
-			int slot = i == 0 ? 0 : 1 + (page * 5 + i - 1) % (state.Entries.Length - 1);
+			int slot = i == 0 ? 0 : 1 + (page * SaveSlotsUi.PageSize + i - 1) % (state.Entries.Length - 1);
 			if (asynchronous && !SaveSlotRepository.TryReadForDisplay(slot, out var pending)) {
 				// A slot still loading gets no data, so it cannot become Latest.
 				state.Entries[slot] = new Entry(null, false, null, true);
