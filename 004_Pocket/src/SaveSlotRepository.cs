@@ -419,7 +419,7 @@ namespace Pocket
             if (write.Result.Error != null)
             {
                 // Also set when only the thumbnail failed; the log text tells the two cases apart.
-                SaveStore.LastError = "保存できませんでした。空き容量や保存先のアクセス権を確認して、もう一度お試しください。";
+                SaveStore.LastError = SaveStore.SaveError;
                 Debug.LogWarning(write.Result.SlotWritten
                     ? string.Format("[Save] サムネイル書込に失敗: slot={0} {1}", slot, write.Result.Error)
                     : "[Save] 書込失敗: " + write.Path + " " + write.Result.Error);

@@ -366,7 +366,7 @@ namespace Pocket
             // Failures are ranked in order. Nothing written is reported first, then a failed
             // progress record, and otherwise the body was saved but the image was not.
             return result => complete(result.Succeeded ? null
-                : !result.Slot.SlotWritten ? "保存できませんでした。空き容量や保存先のアクセス権を確認して、もう一度お試しください。"
+                : !result.Slot.SlotWritten ? SaveStore.SaveError
                 : result.SystemError != null ? "セーブ本文は保存しましたが、進行記録を保存できませんでした。もう一度保存してください。"
                 : "セーブ本文は保存しましたが、画像を保存できませんでした。もう一度保存してください。");
         }
