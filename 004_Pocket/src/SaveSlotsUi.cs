@@ -131,7 +131,7 @@ namespace Pocket
             row.Motion = row.Button.gameObject.AddComponent<SlotMotion>();
             row.Fx = row.Button.gameObject.AddComponent<SaveSlotRowFx>();
             row.Fx.AttachInput(row.Button.gameObject, true);
-            Image glow = Ui.Panel(row.Button.transform, Color.clear, 0f, 0f, 1004f, 134f, false);
+            Image shade = Ui.Panel(row.Button.transform, Color.clear, 0f, 0f, 1004f, 134f, false);
             Image thumbFrame = Ui.Panel(row.Button.transform, new Color(0.14f, 0.13f, 0.17f), 12f, 5f, 106f, 60f, false);
             thumbFrame.gameObject.AddComponent<RectMask2D>();
             var placeholder = Ui.Label(thumbFrame.transform, _font, "—", 0f, 10f, 106f, 40f, 22, new Color(1f, 1f, 1f, 0.24f), TextAnchor.UpperLeft);
@@ -167,7 +167,7 @@ namespace Pocket
             row.No = Ui.Button(tray.transform, _font, "やめる", 840f, 12f, 148f, 44f, null);
             TrackButtonRim(row.Yes);
             TrackButtonRim(row.No);
-            row.Fx.Init(glow, row.Action.image, actionOutline, thumbPivot, thumbOver, thumbUnder, placeholder, row.Badge);
+            row.Fx.Init(shade, row.Action.image, actionOutline, thumbPivot, thumbOver, thumbUnder, placeholder, row.Badge);
             return row;
         }
 
