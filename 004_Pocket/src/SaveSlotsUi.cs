@@ -45,7 +45,7 @@ namespace Pocket
         /// 292. Rows below an open confirmation move down 64 to make room for its tray.
         /// </summary>
         private float RowY(int slot) =>
-            140 + (slot == 0 ? 0 : (slot - 1) % PageSize + 1) * 76 + (_confirmSlot >= 0 && slot > _confirmSlot ? 64 : 0);
+            140 + (slot == 0 ? 0 : (slot - 1) % PageSize + 1) * 76 + (ConfirmSlot >= 0 && slot > ConfirmSlot ? 64 : 0);
 
         public void Draw(Transform root, Font font, bool allowSave, Action<int> onSave, Action<int> onLoad, Action onClose, Action onChanged = null, bool confirmLoad = false)
         {
@@ -234,7 +234,7 @@ namespace Pocket
             {
                 int page = i;
                 Bind(_pageButtons[i], () => SetPage(page));
-                _pageButtons[i].interactable = !_state.Busy && _confirmSlot < 0;
+                _pageButtons[i].interactable = !_state.Busy && ConfirmSlot < 0;
                 Ui.SetButtonFocused(_pageButtons[i], i == Page);
             }
             for (int i = 0; i < _rows.Count; i++)
@@ -257,8 +257,8 @@ namespace Pocket
                 // here.
                 if (!entering) row.Button.gameObject.SetActive(true);
                 bool available = entry.Available(_state.SavingMode, i);
-                bool confirming = _confirmSlot == i;
-                row.Button.interactable = row.Action.interactable = available && _confirmSlot < 0 && !_state.Busy;
+                bool confirming = ConfirmSlot == i;
+                row.Button.interactable = row.Action.interactable = available && ConfirmSlot < 0 && !_state.Busy;
                 // In save mode the autosave row has no action button, because slot 0 cannot be
                 // written by hand.
                 row.Action.gameObject.SetActive(!confirming && (!_state.SavingMode || i != 0));
@@ -273,8 +273,8 @@ namespace Pocket
                 SlotInfoFade.Set(row.Play, data != null ? "プレイ " + SaveStore.FormatPlayTime(data.playSeconds) : "", fade);
                 row.InfoBound = true;
                 SlotTextSwap.Set(row.ActionText, _state.SavingMode ? "ここに保存" : "ロード");
-                row.Fx.SetAvailable(available && (_confirmSlot < 0 || confirming));
-                row.Fx.SetContextDimmed(_confirmSlot >= 0 && !confirming);
+                row.Fx.SetAvailable(available && (ConfirmSlot < 0 || confirming));
+                row.Fx.SetContextDimmed(ConfirmSlot >= 0 && !confirming);
                 Sprite thumbnail = data == null ? null
                     : Application.isPlaying ? SaveThumbnailRepository.ReadForDisplay(i)
                     : SaveStore.ReadThumbSprite(i);
@@ -341,8 +341,8 @@ namespace Pocket
         }
 
         public SaveSlotsUi(bool saving = true) => _openInSave = saving;
-        internal int _focusRow { get => _state.Focus; set => _state.Focus = value; }
-        internal int _confirmSlot => _state.ConfirmSlot;
+        internal int FocusRow { get => _state.Focus; set => _state.Focus = value; }
+        internal int ConfirmSlot => _state.ConfirmSlot;
         internal void Confirm(int slot) => _state.SelectRequest(slot, true);
         internal int Page => _state.Page;
         public bool Saving => _state.SavingMode;
@@ -444,11 +444,11 @@ namespace Pocket
         }
         private void ApplyFocus()
         {
-            for (int i = 0; i < _rows.Count; i++) _rows[i]?.Fx.Select(i == _focusRow);
+            for (int i = 0; i < _rows.Count; i++) _rows[i]?.Fx.Select(i == FocusRow);
             if (_focusRail != null)
             {
-                _focusRail.gameObject.SetActive(_focusRow >= 0 && OnPage(_focusRow));
-                if (_focusRow >= 0) _focusRail.To(new Vector2(138f, -RowY(_focusRow)),
+                _focusRail.gameObject.SetActive(FocusRow >= 0 && OnPage(FocusRow));
+                if (FocusRow >= 0) _focusRail.To(new Vector2(138f, -RowY(FocusRow)),
                     new Vector2(3f, 70f), 0.14f);
             }
             if (_yesButton != null) Ui.SetButtonFocused(_yesButton, _state.ConfirmYes);
@@ -478,7 +478,7 @@ namespace Pocket
             bool right = UiInput.ArrowHorizontal > 0;
             bool up = UiInput.ArrowVertical < 0;
             bool down = UiInput.ArrowVertical > 0;
-            if (_confirmSlot >= 0)
+            if (ConfirmSlot >= 0)
             {
                 // While confirming, left and right switch between yes and no rather than changing
                 // mode.
@@ -491,7 +491,7 @@ namespace Pocket
             if (up || down) { MoveFocus(down ? 1 : -1); return; }
             if (UiInput.PagePrevious) { SetPage(Page - 1); return; }
             if (UiInput.PageNext) { SetPage(Page + 1); return; }
-            if (UiInput.Confirm && _focusRow >= 0 && _focusRow < _rows.Count) Ui.Activate(_rows[_focusRow]?.Button);
+            if (UiInput.Confirm && FocusRow >= 0 && FocusRow < _rows.Count) Ui.Activate(_rows[FocusRow]?.Button);
         }
         private void Request(int slot)
         {
