@@ -50,7 +50,7 @@ namespace Pocket
                 _displayReads[slot] = new DisplayRead
                 {
                     Epoch = _readEpoch,
-                    Task = Task.Run(() => ReadDisplayBytes(path)),
+                    Task = Task.Run(() => ReadDisplayTexts(path)),
                 };
             }
             return false;
@@ -60,9 +60,9 @@ namespace Pocket
         /// Runs on a worker thread, so it may only touch the result object and must not use Unity
         /// APIs. The backup is read only when the main file did not fail.
         /// </summary>
-        static ReadBytes ReadDisplayBytes(string path)
+        static ReadTexts ReadDisplayTexts(string path)
         {
-            var result = new ReadBytes();
+            var result = new ReadTexts();
             result.Body = ReadText(path, out result.BodyFailed);
             if (!result.BodyFailed)
                 result.Backup = ReadText(path + ".bak", out _);
@@ -145,9 +145,9 @@ namespace Pocket
             if (_slotCache.ContainsKey(slot) || read.Epoch != _readEpoch)
                 return true;
 
-            var bytes = read.Task.GetAwaiter().GetResult();
-            SlotReads += bytes.Reads;
-            if (bytes.BodyFailed)
+            var texts = read.Task.GetAwaiter().GetResult();
+            SlotReads += texts.Reads;
+            if (texts.BodyFailed)
             {
                 Debug.LogWarning(string.Format("[Save] 一覧の読込失敗: slot={0} 本体を開けないため、少し待って読み直します", slot));
                 _displayRetryAt[slot] = Time.realtimeSinceStartup + DisplayRetrySec;
@@ -157,9 +157,9 @@ namespace Pocket
             }
             // If the main file is missing or cannot be parsed, the backup is used; if both fail,
             // null is cached so the slot shows as empty.
-            var data = Parse(bytes.Body) ?? Parse(bytes.Backup);
+            var data = Parse(texts.Body) ?? Parse(texts.Backup);
             _slotCache[slot] = data;
-            _existsCache[slot] = bytes.Exists;
+            _existsCache[slot] = texts.Exists;
             _loadErrors.Remove(slot);
             return true;
         }
@@ -542,10 +542,10 @@ namespace Pocket
         sealed class DisplayRead
         {
             internal long Epoch;
-            internal Task<ReadBytes> Task;
+            internal Task<ReadTexts> Task;
         }
 
-        sealed class ReadBytes
+        sealed class ReadTexts
         {
             internal string Body;
             internal string Backup;
