@@ -33,7 +33,7 @@ internal sealed class SlotViewState {
 		for (var i = 0; i < state.Entries.Length; i++) {
 			// Page rotation over slots 1–15: page 1, i = 1 gives 1 + (5 + 0) % 15 = slot 6.
 			int slot = i == 0 ? 0 : 1 + (page * SaveSlotsUi.PageSize + i - 1) % (state.Entries.Length - 1);
-			if (asynchronous && !SaveSlotRepository.TryReadForDisplay(slot, out var pending)) {
+			if (asynchronous && !SaveSlotRepository.TryReadForDisplay(slot, out _)) {
 				// A slot still loading gets no data, so it cannot become Latest.
 				state.Entries[slot] = new Entry(null, false, null, true);
 				continue;
