@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using UnityEngine;
-using Kit = QuareTor.Rendering;
+using QuareTor.Rendering;
 
 namespace Pocket {
 	/// <summary>
@@ -19,7 +19,7 @@ namespace Pocket {
 			try {
 				// The backup path is always the main path plus ".bak", the same name ReadParsed
 				// falls back to.
-				Kit.AtomicFile.WriteText(path, json,
+				AtomicFile.WriteText(path, json,
 					path + ".bak", false, null);
 				return null;
 			} catch (Exception error) {
