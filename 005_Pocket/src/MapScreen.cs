@@ -213,13 +213,13 @@ public sealed class MapScreen : PocketScreen {
 		img.gameObject.name = "TileArt";
 		if (art != null) {
 			// 印刷物の影。5pt下げて印刷物の背面に置く。
-			Image foot = Ui.Panel(btn.transform, new Color(0f, 0f, 0f, 0.22f), 0f, 5f, w, h, false);
-			foot.name = "MapShadow";
-			foot.sprite = art;
-			foot.preserveAspect = true;
+			Image shadow = Ui.Panel(btn.transform, new Color(0f, 0f, 0f, 0.22f), 0f, 5f, w, h, false);
+			shadow.name = "MapShadow";
+			shadow.sprite = art;
+			shadow.preserveAspect = true;
 			// Taking the art's current index puts the shadow directly behind the art.
-			foot.transform.SetSiblingIndex(img.transform.GetSiblingIndex());
-			btn.GetComponent<UiButtonHoverFx>().SetMapResponse(foot);
+			shadow.transform.SetSiblingIndex(img.transform.GetSiblingIndex());
+			btn.GetComponent<UiButtonHoverFx>().SetMapResponse(shadow);
 		} else {
 			// 受け皿の枠には影を付けない
 			btn.GetComponent<UiButtonHoverFx>().SetMapResponse(null);
@@ -229,8 +229,8 @@ public sealed class MapScreen : PocketScreen {
 		Ui.PillPlate(btn.transform, _font, entry.label, (w - pillW) / 2f, h - PlateOverlap,
 			pillW, PlateH, PlateFontSize, z: 10f);
 		// HoverGlow・Focus は地点名プレートの位置へ合わせ、最前面へ送る。
-		foreach (string PrintedMaterialPartName in new[] { "HoverGlow", "Focus" }) {
-			RectTransform part = btn.transform.Find(PrintedMaterialPartName) as RectTransform;
+		foreach (string partName in new[] { "HoverGlow", "Focus" }) {
+			RectTransform part = btn.transform.Find(partName) as RectTransform;
 			if (part == null) continue;
 			Ui.PlaceTopLeft(part, (w - pillW) / 2f, h - PlateOverlap, pillW, PlateH);
 			part.SetAsLastSibling();
