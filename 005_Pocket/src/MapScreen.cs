@@ -189,11 +189,10 @@ public sealed class MapScreen : PocketScreen {
 	void DrawTile(Transform parent, ProductContent.Scene dest, float x, float y, float scale) {
 		float w = TileW * scale;
 		float h = TileH * scale;
-		ProductContent.Scene entry = dest;
 		Button btn = null;
 		// The lambda captures btn, which is assigned by this same call, so the handler sees the
 		// created button.
-		btn = Ui.Button(parent, _font, "", x, y, w, h, () => PickTile(entry, btn));
+		btn = Ui.Button(parent, _font, "", x, y, w, h, () => PickTile(dest, btn));
 		// 印刷物の点きが済むまでは押せない。
 		btn.interactable = _tilesReady;
 		_tiles.Add(btn);
@@ -201,7 +200,7 @@ public sealed class MapScreen : PocketScreen {
 		Transform drop = btn.transform.Find("Drop");
 		if (drop != null) drop.gameObject.SetActive(false);
 
-		Sprite art = Art.Map(entry.mapId);
+		Sprite art = Art.Map(dest.mapId);
 		// 印刷物を置く。画像が無いときは灰色の受け皿を見せる。
 		Image img = Ui.Panel(btn.transform, Color.white, 0f, 0f, w, h, false);
 		if (art != null) {
@@ -225,8 +224,8 @@ public sealed class MapScreen : PocketScreen {
 			btn.GetComponent<UiButtonHoverFx>().SetMapResponse(null);
 		}
 
-		float pillW = PillW(entry.label);
-		Ui.PillPlate(btn.transform, _font, entry.label, (w - pillW) / 2f, h - PlateOverlap,
+		float pillW = PillW(dest.label);
+		Ui.PillPlate(btn.transform, _font, dest.label, (w - pillW) / 2f, h - PlateOverlap,
 			pillW, PlateH, PlateFontSize, z: 10f);
 		// HoverGlow・Focus は地点名プレートの位置へ合わせ、最前面へ送る。
 		foreach (string partName in new[] { "HoverGlow", "Focus" }) {
