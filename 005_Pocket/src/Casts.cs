@@ -20,7 +20,7 @@ namespace Pocket
         /// <summary>
         /// 鍵から演出者を引く。
         /// </summary>
-        public static QuareTor.UI.DialogueCast ById(string key)
+        public static DialogueCast ById(string key)
         {
             return PocketContent.Current.ResolveCast(key, Plate);
         }

@@ -31,7 +31,7 @@ namespace Pocket
 
         bool _introDone;
         CanvasGroup _inputGate;
-        QuareTor.UI.UiActivationGate _introInput;
+        UiActivationGate _introInput;
 
         public bool EntranceReady => _introDone;
         internal bool QuitConfirmOpen => _confirmQuit;
