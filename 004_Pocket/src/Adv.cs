@@ -79,7 +79,7 @@ namespace Pocket
 
         /// <summary>選択肢から他のセクションへ飛ぶ。master の next を共用し、軸名はpocket側に持つ。</summary>
         public static DialogueChoice Go(string label, string to) =>
-            new DialogueChoice(label, to) { jumpTo = to };
+            new DialogueChoice(label, to);
 
         public static AdvSection WithStandee(this AdvSection section, Sprite standee)
         {
