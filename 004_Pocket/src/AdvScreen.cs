@@ -865,7 +865,7 @@ namespace Pocket
                 if (needsRebuild) MarkDirty();
                 // Slot 0 is the autosave, written on every section entered; the thumbnail for slot
                 // 0 follows and obeys the revision check in CaptureShot.
-                SaveStore.WriteGameSlotAsync(0, CaptureGameSave()); // オートセーブ(再描画しない)
+                SaveStore.WriteGameSlotAsync(SaveStore.AutoSlot, CaptureGameSave()); // オートセーブ(再描画しない)
                 SaveStore.FlushSystemAsync(false);
                 StartCoroutine(CaptureShot(0)); // タイトルの窓はこの章の写真になる
             }
@@ -948,7 +948,7 @@ namespace Pocket
             if (ScreenTransitions.SwapBusy) return;
             // If the autosave cannot be written, the screen stays and the error is shown instead
             // of leaving.
-            if (!SaveStore.WriteGameSlot(0, CaptureGameSave(), _lastShot))
+            if (!SaveStore.WriteGameSlot(SaveStore.AutoSlot, CaptureGameSave(), _lastShot))
             { UiX.Toast(SaveStore.LastError); return; }
             UiX.Toast("ここまでをオートセーブしました");
             _menuOpen = false;

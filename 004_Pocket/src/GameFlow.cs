@@ -297,7 +297,7 @@ namespace Pocket {
 			var next = new GameFlowRuntime(session);
 			// Checkpoint steps are saved to slot 0 before the screen changes; if that write fails,
 			// nothing changes.
-			if (session.Step.Checkpoint && !SaveStore.WriteGameSlot(0,
+			if (session.Step.Checkpoint && !SaveStore.WriteGameSlot(SaveStore.AutoSlot,
 				restore ?? session.Capture(AdvProduct.Definition.Id))) {
 				UiX.Toast(SaveStore.LastError);
 				return false;
@@ -345,7 +345,7 @@ namespace Pocket {
 			if (next == null) return false;
 			// The next step's checkpoint is written before the transition, so a failed save keeps
 			// the player on the current step.
-			if (next.Step.Checkpoint && !SaveStore.WriteGameSlot(0, next.Capture(AdvProduct.Definition.Id))) {
+			if (next.Step.Checkpoint && !SaveStore.WriteGameSlot(SaveStore.AutoSlot, next.Capture(AdvProduct.Definition.Id))) {
 				UiX.Toast(SaveStore.LastError);
 				return false;
 			}
